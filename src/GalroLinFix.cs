@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace GalroLin
+{
+    /// <summary>
+    /// Small animations for a pet: the tail wagging, the jaw panting and the shape of the mouth.
+    /// </summary>
+    internal static class PetMoves
+    {
+        private const float WagPerSecond = 11f, WagDegrees = 13f, WagLag = 0.7f;
+        private const float Breath = 8f, JawDegrees = 11f, JawBreath = 4f;
+
+        internal static Transform[] TailOf(SkinnedMeshRenderer smr)
+        {
+            if (smr == null || smr.bones == null) return new Transform[0];
+            var tails = new List<KeyValuePair<int, Transform>>();   // nearest the body first, its depth in the skeleton for the lag
+            foreach (Transform b in smr.bones)
+            {
+                if (b == null) continue;
+                if (b.name.ToLowerInvariant().IndexOf("tail") < 0) continue;
+                int depth = 0; for (Transform t = b; t != null; t = t.parent) depth++;
+                tails.Add(new KeyValuePair<int, Transform>(depth, b));
+            }
+            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderBy(tails, e => e.Key), e => e.Value));
+        }
+
+        internal static void Wag(Transform[] tail, Vector3 up, float time, float amount)
+        {
+            if (tail == null) return;
+            for (int i = 0; i < tail.Length; i++)
+            {
+                if (tail[i] == null) continue;
+                float swing = Mathf.Sin(time * WagPerSecond - i * WagLag) * WagDegrees * amount;
+                tail[i].rotation = Quaternion.AngleAxis(swing, up) * tail[i].rotation;
+            }
+        }
+
+        internal static Transform JawOf(SkinnedMeshRenderer smr)
+        {
+            if (smr == null || smr.bones == null) return null;
+            foreach (Transform b in smr.bones) if (b != null && b.name == "jaw") return b;
+            return null;
+        }
+
+        internal static void Pant(Transform jaw, Vector3 side, float time, float amount)
+        {
+            if (jaw == null) return;
+            jaw.rotation = Quaternion.AngleAxis((JawDegrees + Mathf.Sin(time * Breath) * JawBreath) * amount, side) * jaw.rotation;
+        }
+
+        /// <summary>Where the mouth's corners go at the moment: 100 at rest, moving with the breath as amount grows.</summary>
+        internal static float Lips(float time, float amount) { return Mathf.Lerp(100f, 30f + Mathf.Sin(time * Breath) * 18f, amount); }
+    }
+
+    /// <summary>Finds the raised steps along a centreline: a higher floor rising off a wide, level one, each given as where along it lies and its level.</summary>
+    internal static class RailWalk
+    {
+        internal const float Step = 0.08f;               // sampling steps along the centreline
+        private const float MinRise = 0.45f, MaxRise = 1.6f, MinFloor = 0.3f, MostWide = 0.7f, MostBelow = 0.1f;
+        private const float PastTheEdge = 0.1f, SameFloor = 0.06f, Below = 0.1f;
+        private const float SamePeak = 0.03f;
+
+        /// <summary>The raised steps along a centreline, each as where along it lies and its level.</summary>
+        internal static List<KeyValuePair<float, float>> Along(Func<float, float> top, float length)
+        {
+            var steps = new List<KeyValuePair<float, float>>();
+            bool have = false, wide = false; float at = 0f, was = 0f, exposed = 0f, stepped = float.MinValue;
+            for (float r = 0f; r <= length; r += Step)
+            {
+                float h = top(r);
+                if (float.IsNaN(h))      // nothing walkable there: says nothing about the floor
+                { have = wide = false; continue; }
+                if (!have) { have = true; was = h; at = r; continue; }
+                if (Math.Abs(h - was) <= SameFloor) // the same floor, measured a step further along
+                {
+                    was = h;
+                    if (r - at >= MinFloor && was >= stepped)   // long enough and not below the last step: a wide floor
+                    { exposed = was; wide = true; }
+                    continue;
+                }
+                if (wide)               // a rise off a wide floor
+                {
+                    float rise = h - exposed;
+                    if (rise >= MinRise && rise <= MaxRise)
+                    {
+                        float was_at, was_h, end;
+                        if (OverTheTop(top, r, h, exposed, length, out was_at, out was_h, out end))
+                        {
+                            steps.Add(new KeyValuePair<float, float>(was_at, was_h));
+                            stepped = exposed - PastTheEdge;
+                            wide = false;                           // one step per wide floor
+                            r = end - Step; have = false; continue; // begin measuring where the raised bit ends
+                        }
+                    }
+                    else if (rise > MaxRise || rise < -MostBelow) wide = false;
+                }
+                was = h; at = r;        // a new floor: begin sampling from here
+            }
+            return steps;
+        }
+
+        /// <summary>At a rise off a wide floor: is it a short raised bit that comes down again? Then where its top lies, its level,
+        /// and where it ends (all centreline distances).</summary>
+        static bool OverTheTop(Func<float, float> top, float start, float first, float wide, float length,
+                               out float at, out float peak, out float end)
+        {
+            at = start; peak = first; end = start;
+            float under = start, atpeak = start; int low = 0;
+            for (float q = start + Step; q <= start + MostWide + Step && q <= length + Step; q += Step)
+            {
+                float h = top(q);
+                if (float.IsNaN(h) || h < wide - MostBelow)     // past the raised bit: back down, or nothing there
+                { end = q; at = (under + atpeak) * 0.5f; return true; }
+                if (h - wide > MaxRise) return false;           // climbs too far to be a step
+                if (h - wide < MinRise * 0.5f)                  // near the wide floor's level again
+                { if (++low >= 2) return false; }               // twice running: not a step
+                else { low = 0; if (h > peak + SamePeak) { peak = h; under = q; atpeak = q; } else if (h >= peak - SamePeak) atpeak = q; }
+            }
+            return false;
+        }
+    }
+}
