@@ -1,0 +1,43 @@
+// Stand-in for BepInEx's AcceptableValueRange: a setting kept between a least and a greatest value.
+using System;
+
+namespace BepInEx.Configuration
+{
+    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    {
+        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        {
+            if (maxValue == null)
+            {
+                throw new ArgumentNullException(nameof(maxValue));
+            }
+            if (minValue == null)
+            {
+                throw new ArgumentNullException(nameof(minValue));
+            }
+            if (minValue.CompareTo(maxValue) >= 0)
+            {
+                throw new ArgumentException("minValue has to be lower than maxValue");
+            }
+            MinValue = minValue;
+            MaxValue = maxValue;
+        }
+
+        public T MinValue { get; }
+
+        public T MaxValue { get; }
+
+        public override object Clamp(object value)
+        {
+            if (MinValue.CompareTo(value) > 0)
+            {
+                return MinValue;
+            }
+            if (MaxValue.CompareTo(value) < 0)
+            {
+                return MaxValue;
+            }
+            return value;
+        }
+    }
+}
