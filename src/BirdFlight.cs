@@ -115,7 +115,7 @@ namespace GalroLin {
             _landOn = to!=null ? to : PickHigh();
             _landStage=0; _mode=Mode.ToLand;
             _wingAt=_now+2f;
-            W.Note("the booby comes in from astern, for the "+
+            W.Note("the booby comes in from astern, for "+
                    (_landOn!=null ? _landOn.Name : "nothing")+".");
         }
 

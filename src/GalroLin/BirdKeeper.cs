@@ -849,7 +849,7 @@ namespace GalroLin
                 Vector3 ps = p.Parent.lossyScale;
                 m.transform.localScale = new Vector3(0.14f / ps.x, 0.14f / ps.y, 0.14f / ps.z);
                 m.GetComponent<Renderer>().material.color =
-                    p.Kind == PerchKind.Platform ? Color.red : p.Kind == PerchKind.Bow ? Color.blue :
+                    p.Kind == PerchKind.Mast || p.Kind == PerchKind.Platform ? Color.red : p.Kind == PerchKind.Bow ? Color.blue :
                     p.Kind == PerchKind.Yard ? Color.yellow : p.Kind == PerchKind.Low ? Color.green : Color.white;
                 marks.Add(m);
             }
