@@ -17,5 +17,20 @@ namespace GalroLin.Tests
                 Assert.True(game.Logged("Dangerous Waters found - 3 of 3 plunder hooks in"));
             }
         }
+
+        [Fact]
+        public void SoundsLoadOnceFromTheSoundsFolder()
+        {
+            using (var game = new Game())
+            {
+                game.Plugin.StartCoroutine(DogSounds.LoadAll());
+                game.Do("wait 2");
+                var bark = DogSounds.Clip("barking");
+                Assert.NotNull(bark);
+                Assert.Equal(0.2f, bark.length, 3);
+                Assert.Same(bark, DogSounds.Clip("barking"));
+                Assert.Null(DogSounds.Clip("no such sound"));
+            }
+        }
     }
 }
