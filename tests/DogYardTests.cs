@@ -21,11 +21,12 @@ namespace GalroLin.Tests
         {
             using (var game = new Game())
             {
-                game.Do("ashore bone", "wait 6");
+                game.Do("ashore bone", "wait 6");   // the breeder's 3 s tick sees the scene, and builds on the next
                 Assert.True(game.Logged("the keeper is a copy of 'shopkeeper'"));
                 Assert.True(game.Logged("the keeper's foot path painted"));
                 Assert.True(game.Logged("the keeper of the Bone Isle light stands at"));
                 Assert.Contains("island-local (471.40, 28.38, 429.50) on Bone Isle, shown", game.Do("see GalroLin breeder (man)"));
+                Assert.Contains("hidden", game.Do("see shopkeeper"));   // the ghost keeps the tower by night only
                 Assert.Contains("on Bone Isle, shown", game.Do("see GalroLin kennel"));
                 Assert.Contains("on Bone Isle, shown", game.Do("see GalroLin keeper's hut"));
                 string pup = game.Do("see GalroLin breeder's shepherd");
