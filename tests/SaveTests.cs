@@ -72,6 +72,7 @@ namespace GalroLin.Tests
             {
                 game.Do("board Sloop", "set Testing: Tame the bird now = true", "wait 1", "save", "load");
                 for (int i = 0; i < 150 && !game.Logged("the booby is back aboard"); i++) game.Do("wait 0.03");
+                Assert.True(game.Logged("the booby is back aboard the Sloop from the save."));
                 PerchKind kind = BirdKeeper.Instance.Bird.PerchNow.Kind;
                 Assert.Contains(kind, new[] { PerchKind.Mast, PerchKind.Platform, PerchKind.Yard, PerchKind.Bow });
                 Assert.True(BirdKeeper.Instance.Bird.IsPerched);
@@ -115,8 +116,8 @@ namespace GalroLin.Tests
             using (var game = new Game())
             {
                 game.Do("board Sloop", "set Testing: Give me a shepherd now = true", "wait 1", "save", "load", "save", "load", "wait 5");
-                Assert.Equal("Sloop", game.Plugin.Dog.BoatName);
                 Assert.True(game.Logged("she is back aboard the Sloop from the save (Heel)."));
+                Assert.Equal("Sloop", game.Plugin.Dog.BoatName);
             }
         }
 
