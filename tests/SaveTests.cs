@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using System.Reflection;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -127,9 +128,12 @@ namespace GalroLin.Tests
             using (var game = new Game())
             {
                 game.Do("board Sloop", "set Testing: Give me a shepherd now = true", "wait 1", "walk 0 1 2",
-                        "click GalroLin shepherd", "click sleep spot", "save",
-                        "edit GalroLin.dog 3|10|a|b", "edit GalroLin.cat 9|9", "edit GalroLin.bird junk",
-                        "edit GalroLin.spots 11:zz:1:2;x;10:0.5:1:2;", "load", "wait 5");
+                        "click GalroLin shepherd", "click sleep spot", "save");
+                EditSave("GalroLin.dog", "3|10|a|b");
+                EditSave("GalroLin.cat", "9|9");
+                EditSave("GalroLin.bird", "junk");
+                EditSave("GalroLin.spots", "11:zz:1:2;x;10:0.5:1:2;");
+                game.Do("load", "wait 5");
                 Assert.True(game.Logged("a save entry I do not read: '3|10|a|b'."));
                 Assert.Null(game.Plugin.Dog);
                 Assert.True(game.Logged("a save entry for the cat I do not read: '9|9'."));
@@ -139,6 +143,13 @@ namespace GalroLin.Tests
                 Assert.True(game.Plugin.SleepSpot(World.Sloop, out Vector3 spot));
                 Assert.Equal(new Vector3(0.5f, 1f, 2f), spot);
             }
+        }
+
+        /// <summary>The save file edited by hand: one entry of its mod data.</summary>
+        private static void EditSave(string key, string value)
+        {
+            object slot = typeof(SaveLoadManager).GetField("_slot", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(SaveLoadManager.instance);
+            ((Dictionary<string, string>)slot.GetType().GetField("modData").GetValue(slot))[key] = value;
         }
     }
 }

@@ -85,7 +85,6 @@ namespace StandIn
                 case "plunder": return "plunder: " + DangerousWaters("Plunder").GetMethod("Board").Invoke(null, null);
                 case "save": SaveLoadManager.instance.SaveGame(); return "save: saved on day " + GameState.day + " at " + Show(Sun.sun.localTime, "F1");
                 case "load": return Load();
-                case "edit": return Edit(rest);
                 case "sink": return Sink(true);
                 case "refloat": return Sink(false);
                 case "lose": return Lose(Ship(rest));
@@ -446,19 +445,6 @@ namespace StandIn
             SaveLoadManager.instance.LoadGame();
             Carry();
             return "load: loaded, day " + GameState.day + " at " + Show(Sun.sun.localTime, "F1");
-        }
-
-        /// <summary>The save file edited by hand: "KEY VALUE" sets that entry of its mod data.</summary>
-        private static string Edit(string words)
-        {
-            int space = words.IndexOf(' ');
-            if (!SaveLoadManager.instance.HasSave || space < 0)
-            {
-                throw new InvalidOperationException("edit KEY VALUE, once there is a save");
-            }
-            string key = words.Substring(0, space), value = words.Substring(space + 1).Trim();
-            SaveLoadManager.instance.EditModData(key, value);
-            return "edit: the save's " + key + " now reads '" + value + "'";
         }
 
         /// <summary>Your ship goes down (her hull sunk; she settles 8 m under), or is recovered, afloat at once.</summary>

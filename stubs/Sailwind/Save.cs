@@ -196,12 +196,6 @@ public class SaveLoadManager : MonoBehaviour
         GameState.currentlyLoading = false;
     }
 
-    // The save file edited by hand (host side): one entry of its mod data.
-    internal void EditModData(string key, string value)
-    {
-        _slot.modData[key] = value;
-    }
-
     // The mod data comes back from the save; the mods read theirs here.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadModData()
