@@ -554,7 +554,7 @@ namespace StandIn
         };
 
         /// <summary>Each object of that name: where it is (ship-local on a ship, island-local on an island), whether it is
-        /// shown (and in your view), its animator's state, and its text.</summary>
+        /// shown (and in your view), its animator's state, its text, and the points of its line.</summary>
         private static string See(string name)
         {
             StringBuilder said = new StringBuilder();
@@ -585,6 +585,15 @@ namespace StandIn
                 foreach (string text in t.GetComponentsInChildren<TextMesh>(false).Select(m => m.text).Distinct())
                 {
                     said.Append(", text \"").Append(text.Replace("\n", " / ")).Append('"');
+                }
+                LineRenderer line = t.GetComponent<LineRenderer>();
+                if (line != null && line.enabled && line.positionCount > 0)
+                {
+                    said.Append(", points");
+                    for (int i = 0; i < line.positionCount; i++)
+                    {
+                        said.Append(' ').Append(Show(line.GetPosition(i)));
+                    }
                 }
             }
             return said.Length > 0 ? said.ToString() : "see: nothing called '" + name + "'";

@@ -20,6 +20,11 @@ namespace UnityEngine
         {
             _positions[index] = position;
         }
+
+        public Vector3 GetPosition(int index)
+        {
+            return _positions[index];
+        }
     }
 
     public enum ParticleSystemStopBehavior
