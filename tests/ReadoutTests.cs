@@ -104,6 +104,10 @@ namespace GalroLin.Tests
                 Assert.Contains("Mast 2, Bow 1, Yard 0", game.Log.Single(l => l.Contains("GalroLin perch readout, Ketch:")));
                 Assert.Contains("Mast 1, Bow 1, Yard 0", game.Log.Single(l => l.Contains("GalroLin perch readout, Trader:")));
                 Assert.True(game.Logged("GalroLin perch readout: done."));
+
+                // Yards switched off: none of their ends.
+                game.Do("set Bird: She may perch on square yards = false", "set Testing: Read the bird perches of every ship = true", "wait 10");
+                Assert.Contains("Mast 2, Bow 1, Yard 0", game.Log.Last(l => l.Contains("GalroLin perch readout, Sloop:")));
             }
         }
     }
