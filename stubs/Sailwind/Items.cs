@@ -24,9 +24,20 @@ public class ShipItem : PickupableItem
         Destroy(gameObject);
     }
 
-    // It lies on the boat it is placed in.
+    // It lies on the boat it is placed in. Let go loose in the world, it falls to the floor under it, and on a ship's deck
+    // it lies on her from then on (in her model, where the walk copy's deck is).
     protected void Update()
     {
+        if (held == null && transform.parent == null && Physics.Raycast(transform.position, Vector3.down, out RaycastHit floor, 50f, ~0, QueryTriggerInteraction.Ignore))
+        {
+            BoatRefs under = floor.collider.GetComponentInParent<BoatRefs>();
+            transform.position = floor.point + Vector3.up * transform.lossyScale.y * 0.5f;
+            if (under != null && under.walkCol != null && floor.collider.transform.IsChildOf(under.walkCol) && under.boatModel != null)
+            {
+                transform.position = under.boatModel.TransformPoint(under.walkCol.InverseTransformPoint(transform.position));
+                transform.SetParent(under.boatModel, true);
+            }
+        }
         BoatRefs boat = GetComponentInParent<BoatRefs>();
         currentActualBoat = boat != null ? boat.transform : null;
     }
