@@ -1,4 +1,5 @@
 // Stand-in for Sailwind's items: PickupableItem, ShipItem and its kinds (food, bed, bottle, crate), FoodState, Good and BowlItem.
+using System.Linq;
 using UnityEngine;
 
 // Anything the player can pick up.
@@ -24,11 +25,14 @@ public class ShipItem : PickupableItem
         Destroy(gameObject);
     }
 
-    // It lies on the boat it is placed in. Let go loose in the world, it falls to the floor under it, and on a ship's deck
-    // it lies on her from then on (in her model, where the walk copy's deck is).
+    // It lies on the boat it is placed in. Let go loose in the world, it falls to the floor under it (past anyone standing
+    // there), and on a ship's deck it lies on her from then on (in her model, where the walk copy's deck is).
     protected void Update()
     {
-        if (held == null && transform.parent == null && Physics.Raycast(transform.position, Vector3.down, out RaycastHit floor, 50f, ~0, QueryTriggerInteraction.Ignore))
+        RaycastHit floor = held != null || transform.parent != null ? default(RaycastHit)
+            : Physics.RaycastAll(transform.position, Vector3.down, 50f, ~0, QueryTriggerInteraction.Ignore)
+                .Where(h => !(h.collider is CharacterController)).OrderBy(h => h.distance).FirstOrDefault();
+        if (floor.collider != null)
         {
             BoatRefs under = floor.collider.GetComponentInParent<BoatRefs>();
             transform.position = floor.point + Vector3.up * transform.lossyScale.y * 0.5f;
