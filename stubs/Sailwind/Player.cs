@@ -87,12 +87,11 @@ namespace StandIn
                 case "load": return Load();
                 case "sink": return Sink(true);
                 case "refloat": return Sink(false);
-                case "shipyard": return Shipyard(rest != "done");
                 case "lose": return Lose(Ship(rest));
                 case "heave": return Heave(Number(rest));
                 case "shift": return Shift();
                 case "see": return See(rest);
-                default: throw new ArgumentException("no such verb (wait, board, ashore, house, walk, click, look, hold, drop, key, set, weather, fog, roll, sail, sea, hour, day, pirate, plunder, save, load, sink, refloat, shipyard, lose, heave, shift, see)");
+                default: throw new ArgumentException("no such verb (wait, board, ashore, house, walk, click, look, hold, drop, key, set, weather, fog, roll, sail, sea, hour, day, pirate, plunder, save, load, sink, refloat, lose, heave, shift, see)");
             }
         }
 
@@ -465,24 +464,6 @@ namespace StandIn
                 Carry();
             }
             return (down ? "sink: the " + boat.name + " goes down" : "refloat: the " + boat.name + " is recovered");
-        }
-
-        /// <summary>Your ship is hauled out in a shipyard (the game's shipyard open on her), or, with "done", the yard is left.</summary>
-        private static string Shipyard(bool open)
-        {
-            BoatRefs boat = YourShip();
-            if (GameState.currentShipyard != null)
-            {
-                UnityEngine.Object.Destroy(GameState.currentShipyard.gameObject);
-                GameState.currentShipyard = null;
-            }
-            if (!open)
-            {
-                return "shipyard: done, the " + boat.name + " is back in the water";
-            }
-            GameState.currentShipyard = new GameObject("shipyard").AddComponent<global::Shipyard>();
-            GameState.currentShipyard.currentBoat = boat.gameObject;
-            return "shipyard: the " + boat.name + " is hauled out in the shipyard";
         }
 
         /// <summary>That ship is gone for good. Your last ship is then the nearest one left of yours; standing on her,
