@@ -226,10 +226,9 @@ namespace GalroLin.Tests
         {
             using var game = WithCat("hour 23");
             var poses = new HashSet<string>();
-            for (int i = 0; i < 80; i++) { game.Do("wait 5"); poses.Add(State(game, Her)); }
+            for (int i = 0; i < 100; i++) { game.Do("wait 5"); poses.Add(State(game, Her)); }
             Assert.Contains("Curl", poses);
-            Assert.DoesNotContain("Groom", poses);
-            Assert.DoesNotContain("Look", poses);
+            Assert.Empty(poses.Intersect(new[] { "Sit", "Groom", "Look" }));
             Assert.False(game.Logged("the cat goes hunting"));
         }
     }
