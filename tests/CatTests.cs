@@ -22,11 +22,6 @@ namespace GalroLin.Tests
         static float Food => CatKeeper.Instance.Food;
         static int Purrs(Game g) => g.Sounds.Count(s => s.StartsWith("cat_purr"));
 
-        // Her map of the decks is built in slices of real time: waited for, however busy the machine.
-        static void Mapped(Game g)
-        {
-            for (int i = 0; i < 120 && !g.Logged("the cat has mapped the Sloop's decks"); i++) g.Do("wait 0.5");
-        }
 
         static Game WithCat(params string[] first)
         {
@@ -81,7 +76,7 @@ namespace GalroLin.Tests
             game.Do("set Testing: Empty the cat belly now = true", "wait 1", "hold mackerel", "click click her", "drop");
             float fed = Food;
             game.Do("sail 4");
-            Mapped(game);
+            game.WaitFor("the cat has mapped the Sloop's decks");
             game.Do("set Testing: Send the cat hunting now = true", "wait 0.1");
             Assert.True(game.Logged("the cat goes hunting, by something at ship-local"));
             var seen = new List<string>();
@@ -205,7 +200,7 @@ namespace GalroLin.Tests
         public void RoughSeasSendHerToANookAndAStormBelowToHunker()
         {
             using var game = WithCat();
-            Mapped(game);
+            game.WaitFor("the cat has mapped the Sloop's decks");
             game.Do("roll 18", "wait 20");
             Assert.True(game.Logged("rough seas: the cat makes for a cranny at"));
             Assert.Equal("Crouch", State(game, Her));

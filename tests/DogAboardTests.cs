@@ -12,7 +12,8 @@ namespace GalroLin.Tests
         private static Game WithHer(params string[] lines)
         {
             Game game = new Game();
-            game.Do("board Sloop", "set Testing: Give me a shepherd now = true", "wait 1");
+            game.Do("board Sloop", "set Testing: Give me a shepherd now = true");
+            game.WaitFor("she has mapped the Sloop's decks");
             game.Do(lines);
             return game;
         }

@@ -12,7 +12,8 @@ namespace GalroLin.Tests
         {
             Game game = new Game();
             game.Do("set Testing: Pretend age (game days) = 400", "board Sloop",
-                    "set Testing: Give me a shepherd now = true", "wait 8");
+                    "set Testing: Give me a shepherd now = true");
+            game.WaitFor("she has mapped the Sloop's decks");
             return game;
         }
 

@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using StandIn;
@@ -29,6 +31,9 @@ namespace GalroLin.Tests
         {
             // The patches of the game before this one.
             new Harmony("GalroLin.Tests").UnpatchAll();
+            // As a new run of the game: nothing logged yet of the decks the pets have mapped, and no shipyard left yet.
+            ((IDictionary)typeof(DeckWalker).GetField("Logged", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            DeckWalker.YardClosedAt = -1000f;
             World.Build();
             _log = Log.Add;
             _note = Notes.Add;
@@ -46,6 +51,16 @@ namespace GalroLin.Tests
         public string Do(params string[] lines)
         {
             return string.Join("\n", lines.Select(Player.Do));
+        }
+
+        /// <summary>Plays on until the log says that, for up to a minute: a ship's decks are read in slices of real time.</summary>
+        public void WaitFor(string words)
+        {
+            for (int i = 0; i < 120 && !Logged(words); i++)
+            {
+                Player.Do("wait 0.5");
+            }
+            Assert.True(Logged(words), words);
         }
 
         public bool Noted(string words) => Notes.Any(n => n.Contains(words));

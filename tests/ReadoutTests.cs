@@ -16,8 +16,9 @@ namespace GalroLin.Tests
         {
             using (var game = new Game())
             {
-                game.Do("board Sloop", "set Testing: Give me a shepherd now = true", "wait 8",
-                        "set Testing: Show her route = true", "set Testing: Log her readings = true",
+                game.Do("board Sloop", "set Testing: Give me a shepherd now = true");
+                game.WaitFor("she has mapped the Sloop's decks");
+                game.Do("set Testing: Show her route = true", "set Testing: Log her readings = true",
                         "walk 0.9 2.2 -4", "wait 1");
                 LineRenderer line = Object.FindObjectOfType<LineRenderer>();
                 Assert.True(line != null && line.enabled);
