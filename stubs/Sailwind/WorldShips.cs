@@ -128,11 +128,7 @@ namespace StandIn
         /// <summary>The Ketch, yours too: 2.56 by 8.96 m, one flush deck 1.0 m up, a main mast and a mizzen.</summary>
         private static BoatRefs BuildKetch(Vector3 at, float heading)
         {
-            BoatRefs k = Ship("Ketch", at, heading, 11, true);
-            const float w = 1.28f, l = 4.48f;
-            Hull(k, w, l, -l + 0.06f);
-            Part(k, "deck", new Vector3(-w, 0.8f, -l), new Vector3(w, 1f, l));
-            Part(k, "stern rail", new Vector3(-w, 1f, -l), new Vector3(w, 1.9f, -l + 0.06f));
+            BoatRefs k = FlushDecked("Ketch", at, heading, 11, true, 1.28f, 4.48f);
             k.masts = new[] { MastAt(k, "main mast", 0f, 0.6f, 0.12f, 9f), MastAt(k, "mizzen", 0f, -2.8f, 0.11f, 7f) };
             return k;
         }
@@ -140,13 +136,19 @@ namespace StandIn
         /// <summary>The Trader, not yours: 3.76 by 15.76 m, one flush deck, one mast.</summary>
         private static BoatRefs BuildTrader(Vector3 at, float heading)
         {
-            BoatRefs t = Ship("Trader", at, heading, 12, false);
-            const float w = 1.88f, l = 7.88f;
-            Hull(t, w, l, -l + 0.06f);
-            Part(t, "deck", new Vector3(-w, 0.8f, -l), new Vector3(w, 1f, l));
-            Part(t, "stern rail", new Vector3(-w, 1f, -l), new Vector3(w, 1.9f, -l + 0.06f));
+            BoatRefs t = FlushDecked("Trader", at, heading, 12, false, 1.88f, 7.88f);
             t.masts = new[] { MastAt(t, "main mast", 0f, 0.6f, 0.12f, 12f) };
             return t;
+        }
+
+        /// <summary>A hull of half beam w and half length l with one flush deck 1.0 m up and a stern rail.</summary>
+        private static BoatRefs FlushDecked(string name, Vector3 at, float heading, int save, bool yours, float w, float l)
+        {
+            BoatRefs ship = Ship(name, at, heading, save, yours);
+            Hull(ship, w, l, -l + 0.06f);
+            Part(ship, "deck", new Vector3(-w, 0.8f, -l), new Vector3(w, 1f, l));
+            Part(ship, "stern rail", new Vector3(-w, 1f, -l), new Vector3(w, 1.9f, -l + 0.06f));
+            return ship;
         }
     }
 }
