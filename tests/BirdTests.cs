@@ -99,7 +99,7 @@ public class BirdTests
             Assert.Contains("bird_brown", game.Sounds);
             game.Do("hold bread", Click);
             Assert.True(game.Noted("She turns her bill away. She wants fish or meat."));
-            game.Do("hold mackerel", Click, "wait 2");
+            game.Do("hold salmon", Click, "wait 2");
             Assert.True(game.Noted("The booby has stayed."));
             Assert.Contains("at home on your ship", game.Do(Look));
             game.Do(Click);
@@ -114,8 +114,8 @@ public class BirdTests
         {
             string[] refusals =
             {
-                "cheese", "She turns her bill away.", "mackerel unpaid", "That is not yours to give her.",
-                "mackerel cargo", "That is cargo: it is promised elsewhere.", "mackerel spoiled", "Even she will not touch that."
+                "cheese", "She turns her bill away.", "salmon unpaid", "That is not yours to give her.",
+                "salmon cargo", "That is cargo: it is promised elsewhere.", "salmon spoiled", "Even she will not touch that."
             };
             for (int i = 0; i < refusals.Length; i += 2)
             {
@@ -136,8 +136,8 @@ public class BirdTests
         using (Game game = AtSeaWithABird(true))
         {
             game.Do("sail 5", T("Send the bird fishing now"), "wait 60");
-            Assert.True(game.Logged("the booby drops a mackerel on the Sloop's deck."));
-            ShipItem fish = Object.FindObjectsOfType<ShipItemFood>().Single(f => f.name == "mackerel(Clone)");
+            Assert.True(game.Logged("the booby drops a salmon on the Sloop's deck."));
+            ShipItem fish = Object.FindObjectsOfType<ShipItemFood>().Single(f => f.name == "salmon(Clone)");
             Assert.True(fish.sold);
             Assert.Equal(World.Sloop.transform, fish.currentActualBoat);
             Vector3 at = World.Sloop.boatModel.InverseTransformPoint(fish.transform.position);

@@ -73,7 +73,7 @@ namespace GalroLin.Tests
         public void Job19_UnderWaySheHuntsPouncesPlaysAndThenMakesForARoost()
         {
             using var game = WithCat("set Cat: A hunt feeds her (percent) = 20");
-            game.Do("set Testing: Empty the cat belly now = true", "wait 1", "hold mackerel", "click click her", "drop");
+            game.Do("set Testing: Empty the cat belly now = true", "wait 1", "hold salmon", "click click her", "drop");
             float fed = Food;
             game.Do("sail 4");
             game.WaitFor("the cat has mapped the Sloop's decks");
@@ -133,7 +133,7 @@ namespace GalroLin.Tests
             Assert.InRange(Food, 90f, 95f);    // 100 % in 1.2 game hours: 0.69 % a second
             game.Do("set Testing: Empty the cat belly now = true", "wait 1");
             Assert.Equal(0f, Food);
-            game.Do("set Cat: A full belly lasts (game days) = 14", "hold mackerel", "click click her", "wait 6");
+            game.Do("set Cat: A full belly lasts (game days) = 14", "hold salmon", "click click her", "wait 6");
             Assert.InRange(SpoiledShare(game, 60), 0.55f, 0.65f);    // SpoilCut 40 %
         }
 
@@ -190,7 +190,7 @@ namespace GalroLin.Tests
                 game.Do("hold " + item, "click click her");
                 Assert.True(game.Noted(says), says);
             }
-            game.Do("hold mackerel", "click click her");
+            game.Do("hold salmon", "click click her");
             Assert.True(game.Logged("She is up again."));
             game.Do("set Cat: She needs feeding = false", "hold bread", "click click her");
             Assert.True(game.Noted("She keeps herself on the ship's rats, and turns away."));

@@ -186,7 +186,7 @@ namespace GalroLin.Tests
                 game.Do("hold cheese", "click click her");
                 Assert.True(game.Noted("She eats it up.\nFood 100%"));
                 game.Plugin.Food = 97f;
-                game.Do("hold mackerel", "click click her");
+                game.Do("hold salmon", "click click her");
                 Assert.Equal("She is full, and turns away.", game.Notes.Last());
             }
         }

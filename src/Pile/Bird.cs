@@ -142,7 +142,7 @@ namespace GalroLin
         private static readonly int[] SecondPart = new int[] { 2, 2, 2, 0, 0, 0, 0, 7, 8, 9, 10, 11 };
         private static readonly float[] GrowSteps = new float[] { 0f, 0.18181819f, 0.36363637f, 0.54545456f, 0.8181818f, 1f };
         private static readonly string[] PhaseWords = new string[] { "a puppy", "a young pup", "a big pup", "half grown", "nearly grown" };
-        internal static readonly string[] Meats = new string[] { "pork", "lamb", "chicken", "sausage", "beef", "mutton", "goat", "salted", "meat", "fish", "blackfin", "bubbler", "eel", "albacore", "salmon", "shimmertail", "snapper", "trout", "tuna", "mackerel" };
+        internal static readonly string[] Meats = new string[] { "pork", "lamb", "chicken", "sausage", "beef", "mutton", "goat", "salted", "meat", "fish", "blackfin", "bubbler", "eel", "albacore", "salmon", "shimmertail", "snapper", "trout", "tuna" };
         private static readonly Dictionary<Font, Material> _textMats = new Dictionary<Font, Material>();
         private static int _worldBtnLayer = -1;
 

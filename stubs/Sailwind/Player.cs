@@ -276,7 +276,7 @@ namespace StandIn
             return best;
         }
 
-        private static readonly string[] Items = { "salted pork", "bread", "cheese", "bowl of stew", "mackerel", "crate" };
+        private static readonly string[] Items = { "salted pork", "bread", "cheese", "bowl of stew", "salmon", "crate" };
 
         /// <summary>Takes a new item in hand (the one held before is put away).</summary>
         private static string Hold(string words)

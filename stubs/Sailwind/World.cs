@@ -100,7 +100,7 @@ namespace StandIn
             game.AddComponent<DayLogs>();
             GameObject kept = new GameObject("fish of these waters");
             kept.SetActive(false);
-            ShipItemFood fish = Food("mackerel", kept.transform, Vector3.zero);
+            ShipItemFood fish = Food("salmon", kept.transform, Vector3.zero);
             fish.sold = false;   // the sea's, until caught
             fish.gameObject.AddComponent<SaveablePrefab>();
             game.AddComponent<OceanFishes>().fishes = new[] { fish.gameObject };

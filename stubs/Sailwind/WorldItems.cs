@@ -21,14 +21,14 @@ namespace StandIn
             ShipItemFood food = Item<ShipItemFood>(name, parent, at, 0.16f);
             food.energy = 20f;   // the same worth for each, so that meat fills more for it
             food.bites = 3;
-            food.needsCooking = name.Contains("mackerel");
+            food.needsCooking = name.Contains("salmon");
             food.amount = 1f;
             food.gameObject.AddComponent<FoodState>();
             return food;
         }
 
         /// <summary>
-        /// A new item as the game makes one: "salted pork", "bread", "cheese", "bowl of stew", "mackerel" or "crate",
+        /// A new item as the game makes one: "salted pork", "bread", "cheese", "bowl of stew", "salmon" or "crate",
         /// with any of the words unpaid (not sold to you), cargo (promised to a mission), spoiled, raw (wants cooking).
         /// </summary>
         internal static ShipItem MakeItem(string name, Transform parent, Vector3 at, string[] words)
@@ -46,13 +46,13 @@ namespace StandIn
                 bowl.foodPerUnit = 12f;
                 bowl.protPerUnit = 3f;
             }
-            else if (name == "salted pork" || name == "bread" || name == "cheese" || name == "mackerel")
+            else if (name == "salted pork" || name == "bread" || name == "cheese" || name == "salmon")
             {
                 item = Food(name, parent, at);
             }
             else
             {
-                throw new ArgumentException("no such item: " + name + " (salted pork, bread, cheese, bowl of stew, mackerel, crate)");
+                throw new ArgumentException("no such item: " + name + " (salted pork, bread, cheese, bowl of stew, salmon, crate)");
             }
             foreach (string word in words)
             {
