@@ -156,15 +156,11 @@ public class BirdTests
             game.Do("board Ketch", "wait 50");
             Assert.True(game.Logged("the bird has looked over the Ketch"));
             Assert.Contains("on the Ketch", game.Do(See));
-            // The Ketch hauled out in the game's shipyard.
-            GameState.currentShipyard = new GameObject("shipyard").AddComponent<Shipyard>();
-            GameState.currentShipyard.currentBoat = World.Ketch.gameObject;
-            game.Do("wait 5");
+            game.Do("shipyard", "wait 5");
             Assert.True(game.Logged("the Ketch is in the shipyard: the booby flies off"));
             game.Do("wait 100");
             Assert.Null(Keeper.Bird);
-            GameState.currentShipyard = null;
-            game.Do("wait 40");
+            game.Do("shipyard done", "wait 40");
             Assert.Contains("on the Ketch", game.Do(See));
         }
     }

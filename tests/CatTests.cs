@@ -116,13 +116,16 @@ namespace GalroLin.Tests
             Assert.True(game.Noted("She eats it up.\nFood "));
         }
 
-        // How much of the Sloop's pork's spoiling, against its spoiling uncut, over the seconds.
-        static float SpoiledShare(Game g, int seconds)
+        // How much of a food's spoiling (the Sloop's pork unless named), against its spoiling uncut, over the seconds.
+        static float SpoiledShare(Game g, int seconds, string name = "salted pork")
         {
-            FoodState pork = Object.FindObjectsOfType<FoodState>().First(f => f.name == "salted pork");
-            float s0 = pork.spoiled, t0 = Sun.sun.localTime;
+            ShipItem item = Object.FindObjectsOfType<ShipItem>().First(i => i.name == name);
+            FoodState food = item.GetComponent<FoodState>();
+            BowlItem bowl = item.GetComponent<BowlItem>();
+            float Spoiled() => food != null ? food.spoiled : bowl.spoil;
+            float s0 = Spoiled(), t0 = Sun.sun.localTime;
             g.Do("wait " + seconds);
-            return (pork.spoiled - s0) / ((Sun.sun.localTime - t0) / (24f * pork.spoilDays));
+            return (Spoiled() - s0) / ((Sun.sun.localTime - t0) / (24f * (food != null ? food.spoilDays : bowl.spoilDays)));
         }
 
         [Fact]
@@ -135,6 +138,16 @@ namespace GalroLin.Tests
             Assert.Equal(0f, Food);
             game.Do("set Cat: A full belly lasts (game days) = 14", "hold salmon", "click click her", "wait 6");
             Assert.InRange(SpoiledShare(game, 60), 0.55f, 0.65f);    // SpoilCut 40 %
+        }
+
+        [Fact]
+        public void ABowlDroppedOnHerDeckAndFoodLeftInHerHouseSpoilSlowerToo()
+        {
+            using var game = WithCat("board Sloop");
+            game.Do("hold bowl of stew", "drop", "wait 6");
+            Assert.InRange(SpoiledShare(game, 30, "bowl of stew"), 0.55f, 0.65f);
+            game.Do("house", "key LeftAlt+H", "wait 2", "hold bread", "drop", "wait 6");
+            Assert.InRange(SpoiledShare(game, 30, "bread"), 0.55f, 0.65f);
         }
 
         [Fact]

@@ -19,14 +19,6 @@ namespace GalroLin.Tests
 
         private static string Seen(Game game) => game.Do("see GalroLin shepherd");
 
-        private static float Nerve(float blow)
-        {
-            var nerve = Object.FindObjectOfType<DangerousWaters.DWPirateNerve>();
-            nerve.Nerve = 100f;
-            nerve.Apply(blow);
-            return nerve.Nerve;
-        }
-
         [Fact]
         public void RoughSeasSheBracesAndWalksLow()
         {
@@ -95,11 +87,15 @@ namespace GalroLin.Tests
                 Assert.Contains("Sentry", Seen(game));
                 Assert.Contains("growl", game.Sounds);
                 Assert.True(game.Noted("Your shepherd growls at the ship bearing down on you."));
+                // A shaken crew that still comes on is as close as one in pursuit.
+                Assert.Equal("pirate: her nerve 100.0 -> 40.0, shaken", game.Do("pirate hit 60"));
+                game.Do("wait 3");
+                Assert.Contains("Protect", Seen(game));
 
                 game.Do("pirate Pursue 300", "wait 3");
                 Assert.Contains("Protect", Seen(game));
                 Assert.Contains("snarl", game.Sounds);
-                Assert.Equal(90f, Nerve(-10f), 3); // not standing by you yet: a plain blow
+                Assert.Equal("pirate: her nerve 40.0 -> 30.0, shaken", game.Do("pirate hit 10")); // not standing by you yet: a plain blow
 
                 game.Do("walk 0 1 3", "pirate Alongside 30", "wait 6");
                 Assert.Contains("Defend", Seen(game));
@@ -107,8 +103,8 @@ namespace GalroLin.Tests
                 Vector3 you = game.Plugin.Dog.transform.parent.InverseTransformPoint(Refs.charController.transform.position);
                 Assert.True(Vector2.Distance(new Vector2(you.x, you.z),
                     new Vector2(game.Plugin.Dog.transform.localPosition.x, game.Plugin.Dog.transform.localPosition.z)) < 2.3f);
-                Assert.Equal(88.5f, Nerve(-10f), 3); // 15 percent more
-                Assert.Equal(100f, Nerve(+5f), 3);   // gains are not touched
+                Assert.Equal("pirate: her nerve 30.0 -> 7.0, shaken", game.Do("pirate hit 20")); // 15 percent more
+                Assert.Equal("pirate: her nerve 7.0 -> 12.0, shaken", game.Do("pirate hit -5"));  // gains are not touched
 
                 string plunder = game.Do("plunder");
                 Assert.Equal("plunder: Pirates boarded you and took the crate and 100 Crowns.\nYour shepherd held them off the rest.", plunder);
@@ -134,7 +130,7 @@ namespace GalroLin.Tests
 
                 game.Do("set Testing: Pretend age (game days) = 400", "set Testing: Empty her belly now = true", "wait 2");
                 Assert.DoesNotContain("held them off", game.Do("plunder"));
-                Assert.Equal(100f - 10f, Nerve(-10f), 3);
+                Assert.Equal("pirate: her nerve 100.0 -> 90.0, not shaken", game.Do("pirate hit 10"));
 
                 game.Do("hold salted pork", "click GalroLin shepherd", "drop", "board Ketch", "wait 2");
                 Assert.False(game.Plugin.Starved);

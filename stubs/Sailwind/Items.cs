@@ -25,8 +25,9 @@ public class ShipItem : PickupableItem
         Destroy(gameObject);
     }
 
-    // It lies on the boat it is placed in. Let go loose in the world, it falls to the floor under it (past anyone standing
-    // there), and on a ship's deck it lies on her from then on (in her model, where the walk copy's deck is).
+    // It lies on the boat or house it is placed in. Let go loose in the world, it falls to the floor under it (past anyone
+    // standing there); on a ship's deck it lies on her from then on (in her model, where the walk copy's deck is), and on
+    // a house's floor in the house.
     protected void Update()
     {
         RaycastHit floor = held != null || transform.parent != null ? default(RaycastHit)
@@ -41,9 +42,15 @@ public class ShipItem : PickupableItem
                 transform.position = under.boatModel.TransformPoint(under.walkCol.InverseTransformPoint(transform.position));
                 transform.SetParent(under.boatModel, true);
             }
+            PurchasableBoat house = floor.collider.GetComponentInParent<PurchasableBoat>();
+            if (house != null && house.isHouse)
+            {
+                transform.SetParent(house.transform, true);
+            }
         }
         BoatRefs boat = GetComponentInParent<BoatRefs>();
-        currentActualBoat = boat != null ? boat.transform : null;
+        PurchasableBoat home = GetComponentInParent<PurchasableBoat>();
+        currentActualBoat = boat != null ? boat.transform : home != null && home.isHouse ? home.transform : null;
     }
 }
 

@@ -87,11 +87,12 @@ namespace StandIn
                 case "load": return Load();
                 case "sink": return Sink(true);
                 case "refloat": return Sink(false);
+                case "shipyard": return Shipyard(rest != "done");
                 case "lose": return Lose(Ship(rest));
                 case "heave": return Heave(Number(rest));
                 case "shift": return Shift();
                 case "see": return See(rest);
-                default: throw new ArgumentException("no such verb (wait, board, ashore, house, walk, click, look, hold, drop, key, set, weather, fog, roll, sail, sea, hour, day, pirate, plunder, save, load, sink, refloat, lose, heave, shift, see)");
+                default: throw new ArgumentException("no such verb (wait, board, ashore, house, walk, click, look, hold, drop, key, set, weather, fog, roll, sail, sea, hour, day, pirate, plunder, save, load, sink, refloat, shipyard, lose, heave, shift, see)");
             }
         }
 
@@ -287,12 +288,18 @@ namespace StandIn
                 throw new ArgumentException("hold one of: " + string.Join(", ", Items));
             }
             string[] how = words.Substring(name.Length).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            Drop();
+            PickupableItem before = World.Hand.GetHeldItem();
+            if (before != null)
+            {
+                World.Hand.DropItem();
+                UnityEngine.Object.Destroy(before.gameObject);
+            }
             ShipItem item = World.MakeItem(name, World.Eyes.transform, new Vector3(0.25f, -0.3f, 0.45f), how);
             World.Hand.PickUpItem(item);
             return "hold: " + words;
         }
 
+        /// <summary>Lets go of what is in the hand: it falls to the floor under it and lies there, yours.</summary>
         private static string Drop()
         {
             PickupableItem held = World.Hand.GetHeldItem();
@@ -301,8 +308,9 @@ namespace StandIn
             {
                 return "drop: your hand is empty";
             }
-            UnityEngine.Object.Destroy(held.gameObject);
-            return "drop: " + held.name + " put away";
+            held.transform.SetParent(null, true);
+            EngineHost.Step(Frame);
+            return "drop: the " + held.name + " lies " + Place(held.transform);
         }
 
         /// <summary>Holds the keys (KeyCode names joined by +) for one frame.</summary>
@@ -466,6 +474,24 @@ namespace StandIn
             return (down ? "sink: the " + boat.name + " goes down" : "refloat: the " + boat.name + " is recovered");
         }
 
+        /// <summary>Your ship is hauled out in a shipyard (the game's shipyard open on her), or, with "done", the yard is left.</summary>
+        private static string Shipyard(bool open)
+        {
+            BoatRefs boat = YourShip();
+            if (GameState.currentShipyard != null)
+            {
+                UnityEngine.Object.Destroy(GameState.currentShipyard.gameObject);
+                GameState.currentShipyard = null;
+            }
+            if (!open)
+            {
+                return "shipyard: done, the " + boat.name + " is back in the water";
+            }
+            GameState.currentShipyard = new GameObject("shipyard").AddComponent<global::Shipyard>();
+            GameState.currentShipyard.currentBoat = boat.gameObject;
+            return "shipyard: the " + boat.name + " is hauled out in the shipyard";
+        }
+
         /// <summary>That ship is gone for good. Your last ship is then the nearest one left of yours; standing on her,
         /// you are taken aboard it.</summary>
         private static string Lose(BoatRefs boat)
@@ -523,7 +549,11 @@ namespace StandIn
             string[] w = words.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (w.Length != 2)
             {
-                throw new ArgumentException("pirate Approach|Pursue|Alongside DIST, or pirate gone");
+                throw new ArgumentException("pirate Approach|Pursue|Alongside DIST, pirate hit N, or pirate gone");
+            }
+            if (w[0] == "hit")
+            {
+                return "pirate: " + DangerousWaters("DWPirateNerve").GetMethod("Hit").Invoke(null, new object[] { Number(w[1]) });
             }
             ship.GetMethod("Spawn").Invoke(null, new object[] { w[0], Number(w[1]) });
             return "pirate: " + w[0] + ", " + w[1] + " m off the bow";
@@ -554,7 +584,8 @@ namespace StandIn
         };
 
         /// <summary>Each object of that name: where it is (ship-local on a ship, island-local on an island), whether it is
-        /// shown (and in your view), its animator's state, its text, and the points of its line.</summary>
+        /// shown (and in your view), its animator's state, its text, the points of its line, and for food how far it has
+        /// spoiled (0 fresh to 1 spoiled).</summary>
         private static string See(string name)
         {
             StringBuilder said = new StringBuilder();
@@ -594,6 +625,12 @@ namespace StandIn
                     {
                         said.Append(' ').Append(Show(line.GetPosition(i)));
                     }
+                }
+                FoodState food = t.GetComponent<FoodState>();
+                BowlItem bowl = t.GetComponent<BowlItem>();
+                if (food != null || bowl != null)
+                {
+                    said.Append(", spoiled ").Append(Show(food != null ? food.spoiled : bowl.spoil, "F4"));
                 }
             }
             return said.Length > 0 ? said.ToString() : "see: nothing called '" + name + "'";
