@@ -288,11 +288,10 @@ namespace StandIn
                 throw new ArgumentException("hold one of: " + string.Join(", ", Items));
             }
             string[] how = words.Substring(name.Length).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            PickupableItem before = World.Hand.GetHeldItem();
+            ShipItem before = World.Hand.GetHeldItem() as ShipItem;
             if (before != null)
             {
-                World.Hand.DropItem();
-                UnityEngine.Object.Destroy(before.gameObject);
+                before.DestroyItem();
             }
             ShipItem item = World.MakeItem(name, World.Eyes.transform, new Vector3(0.25f, -0.3f, 0.45f), how);
             World.Hand.PickUpItem(item);
