@@ -149,7 +149,7 @@ public class BirdTests
     }
 
     [Fact]
-    public void ATamedBirdMovesToYourOtherShipAndFliesOffInTheShipyard()
+    public void ATamedBirdMovesToYourOtherShipAndFliesOffInTheShipyardOrWhenSwitchedOff()
     {
         using (Game game = AtSeaWithABird(true))
         {
@@ -161,6 +161,11 @@ public class BirdTests
             game.Do("wait 100");
             Assert.Null(Keeper.Bird);
             game.Do("shipyard done", "wait 40");
+            Assert.Contains("on the Ketch", game.Do(See));
+            // Switched off, she flies off but stays yours, and comes back once switched on.
+            game.Do(B("A wild booby may come aboard", false), "wait 100");
+            Assert.True(Keeper.Bird == null && Keeper.Tamed);
+            game.Do(B("A wild booby may come aboard", true), "wait 40");
             Assert.Contains("on the Ketch", game.Do(See));
         }
     }

@@ -362,7 +362,11 @@ internal class GameBird : BirdWorld
         // visible particles: a plain sprite material.
         Shader visible = Shader.Find("Sprites/Default");
         if (visible != null)
-            spray.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(visible);
+        {
+            Material mat = new Material(visible);
+            spray.GetComponent<ParticleSystemRenderer>().sharedMaterial = mat;
+            UnityEngine.Object.Destroy(mat, 3f);
+        }
 
         ps.Emit(70);
         UnityEngine.Object.Destroy(spray, 3f);

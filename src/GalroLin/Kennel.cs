@@ -19,7 +19,7 @@ namespace GalroLin
             Renderer r = go.GetComponent<Renderer>();
             if (r == null)
             {
-                r = go.GetComponentInChildren<SkinnedMeshRenderer>(true);
+                r = go.GetComponentInChildren<Renderer>(true);
             }
             _who.Add(go);
             _seen.Add(r);

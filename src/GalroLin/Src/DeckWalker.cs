@@ -732,6 +732,7 @@ namespace GalroLin
         {
             if (_line != null)
             {
+                UnityEngine.Object.Destroy(_line.sharedMaterial);
                 UnityEngine.Object.Destroy(_line.gameObject);
             }
         }
