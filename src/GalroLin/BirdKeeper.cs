@@ -388,7 +388,7 @@ namespace GalroLin
 
         private void WithBird(BoatRefs here, bool mine)
         {
-            if (!Enabled.Value) { stage = stage == Stage.Yours ? Stage.Yours : Stage.Leaving; Bird.Leave(); return; }
+            if (!Enabled.Value) { if (stage != Stage.Yours) stage = Stage.Leaving; Bird.Leave(); return; }
             if (shipOf == null) { ForgetBird(); return; }
             BoatDamage hull = shipOf.GetComponent<BoatDamage>();
             if (hull == null) hull = shipOf.GetComponentInParent<BoatDamage>();
