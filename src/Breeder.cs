@@ -13,7 +13,7 @@ namespace GalroLin
         // Bone Isle's index in Refs.islands.
         internal const int IslandScene = 36;
 
-        private const float PathHalf = 0.75f;
+        private const float ClickDepth = 0.75f;
 
         private static Material _oldMan;
 
@@ -78,22 +78,22 @@ namespace GalroLin
             Kennel(P, scen, root.transform, kennelHours);
             Hut(P, scen, root.transform);
 
-            Vector3 K = scen.position + Mark + new Vector3(P.BreederEast.Value, 0f, P.BreederNorth.Value);
+            Vector3 post = scen.position + Mark + new Vector3(P.BreederEast.Value, 0f, P.BreederNorth.Value);
             GameObject keeper = new GameObject("GalroLin breeder");
             keeper.transform.SetParent(root.transform, true);
-            keeper.transform.position = Ground(K);
+            keeper.transform.position = Ground(post);
             keeper.transform.rotation = Quaternion.LookRotation(Faces.normalized, Vector3.up)
                                       * Quaternion.Euler(0f, P.BreederTurn.Value, 0f);
 
             // The keeper is a copy of the scene's shopkeeper, stripped of his
             // scripts and taken out of the ghost's colours.
-            Transform anchor = scen.Find("shopkeeper");
-            if (anchor != null)
+            Transform shopkeeper = scen.Find("shopkeeper");
+            if (shopkeeper != null)
             {
                 GameObject hold = new GameObject("hold");
                 hold.SetActive(false);
                 hold.transform.SetParent(keeper.transform, false);
-                GameObject man = UnityEngine.Object.Instantiate(anchor.gameObject, hold.transform, false);
+                GameObject man = UnityEngine.Object.Instantiate(shopkeeper.gameObject, hold.transform, false);
                 man.name = "GalroLin breeder (man)";
                 int gone = 0;
                 foreach (MonoBehaviour behaviour in man.GetComponentsInChildren<MonoBehaviour>(true))
@@ -104,7 +104,7 @@ namespace GalroLin
                 man.transform.SetParent(keeper.transform, false);
                 man.transform.localPosition = Vector3.zero;
                 man.transform.localRotation = Quaternion.identity;
-                man.transform.localScale = anchor.transform.lossyScale;
+                man.transform.localScale = shopkeeper.transform.lossyScale;
                 int garb = 0;
                 foreach (Renderer skin in man.GetComponentsInChildren<Renderer>(true))
                 {
@@ -130,8 +130,8 @@ namespace GalroLin
                 kennelHours.Add(Clickable(keeper.transform, btn, new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.85f, 0.5f)), true);
                 P.BreederMan = man;
                 kennelHours.Add(man, true);
-                kennelHours.Add(anchor.gameObject, false);
-                GalroLinPlugin.Log.LogInfo("GalroLin: the keeper is a copy of '" + anchor.name + "' (" + gone +
+                kennelHours.Add(shopkeeper.gameObject, false);
+                GalroLinPlugin.Log.LogInfo("GalroLin: the keeper is a copy of '" + shopkeeper.name + "' (" + gone +
                                             " script(s) taken off him, " + garb + " part(s) out of the ghost's colours); " +
                                             "the ghost keeps the tower, at night only.");
             }
@@ -155,7 +155,7 @@ namespace GalroLin
                     animator.applyRootMotion = false;
                     animator.SetInteger("State", 2);
                 }
-                Clickable(dog.transform, btn, new Vector3(0f, 0.45f, 0.05f), new Vector3(0.4f, 0.9f, PathHalf));
+                Clickable(dog.transform, btn, new Vector3(0f, 0.45f, 0.05f), new Vector3(0.4f, 0.9f, ClickDepth));
                 kennelHours.Add(dog, true);
             }
 
@@ -304,11 +304,11 @@ namespace GalroLin
             TerrainLayer[] kinds = data.terrainLayers;
             foreach (string wanted in new[] { "Sand Rocky", "Sand Cracked", "Dirt" })
             {
-                for (int z = 0; kinds != null && z < kinds.Length && z < layers && sand < 0; z++)
+                for (int i = 0; kinds != null && i < kinds.Length && i < layers && sand < 0; i++)
                 {
-                    if (kinds[z] != null && kinds[z].name == wanted)
+                    if (kinds[i] != null && kinds[i].name == wanted)
                     {
-                        sand = z;
+                        sand = i;
                     }
                 }
                 if (sand >= 0)

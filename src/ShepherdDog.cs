@@ -18,7 +18,7 @@ namespace GalroLin
         private const int Idle = 0;
         private const int Walk = 1;
         private const int Sit = 2;
-        private const int Lion = 3;
+        private const int Lie = 3;
         private const int Curl = 4;
         private const int Protect = 5;
         private const int Sentry = 6;
@@ -37,17 +37,17 @@ namespace GalroLin
 
         protected override float ClimbSpeed { get { return Speed * StairPace; } }
 
-        private float Pup
+        private float GrowthScale
         {
             get { return P != null ? Mathf.Sqrt(P.Growth) : 1f; }
         }
         private float Speed
         {
-            get { return Mathf.Clamp(P != null ? P.WalkSpeed.Value : StairPace, 0.3f, PetReach) * Pup; }
+            get { return Mathf.Clamp(P != null ? P.WalkSpeed.Value : 0.8f, 0.3f, 2.5f) * GrowthScale; }
         }
         private float TrotSpeed
         {
-            get { return Mathf.Clamp(P != null ? P.TrotSpeed.Value : 1.45f, 0.5f, 3.5f) * Pup; }
+            get { return Mathf.Clamp(P != null ? P.TrotSpeed.Value : 1.45f, 0.5f, 3.5f) * GrowthScale; }
         }
         private float BraceSpeed { get { return Speed * 0.55f; } }
 
@@ -64,7 +64,7 @@ namespace GalroLin
         }
         private float Follow
         {
-            get { return Mathf.Clamp(P != null ? P.FollowDistance.Value : 1.4f, StairPace, 6f); }
+            get { return Mathf.Clamp(P != null ? P.FollowDistance.Value : 1.4f, 0.8f, 6f); }
         }
 
         private int _iHackles = -1;
@@ -80,7 +80,7 @@ namespace GalroLin
         private bool _atEnd;
         private float _wanderGiveUp;
         private float _wanderRestUntil = 0f;
-        private int _restPose = 0;
+        private int _restPose = Idle;
         private bool _wanderTrot;
         private float _waitSince;
         private bool _trotting;
@@ -154,7 +154,7 @@ namespace GalroLin
             dog._shownH = Vector3.Dot(dog._pos, dog._up);
             dog.Place(0f);
 
-            int state = cmd == Command.Sleep ? 3 : cmd == Command.Stay ? 2 : 0;
+            int state = cmd == Command.Sleep ? Lie : cmd == Command.Stay ? Sit : Idle;
             dog._atSpot = cmd == Command.Sleep && at.HasValue;
             dog._stayAt = dog._pos;
             if (dog._anim != null)
@@ -250,7 +250,7 @@ namespace GalroLin
             if (_flight != null)
             {
                 ClimbStairs(dt);
-                SetState(1);
+                SetState(Walk);
                 _anim.SetFloat("WalkSpeed", Speed * StairPace / BaseWalk / (P != null ? P.SizeNow : 1f));
                 Place(dt);
                 UpdateVoice(hungry, aboard, dt);
@@ -259,7 +259,7 @@ namespace GalroLin
             int want;
             if (hungry)
             {
-                want = 4;
+                want = Curl;
                 ClearShelter();
             }
             else if (PirateStage > 0)
@@ -272,8 +272,8 @@ namespace GalroLin
                     _growled = true;
                     if (P != null) GalroLinPlugin.Note(P.Called + " growls at the ship bearing down on you.");
                 }
-                if (PirateStage == 1) want = 6;
-                else if (PirateStage == 2 || !aboard) want = 5;
+                if (PirateStage == 1) want = Sentry;
+                else if (PirateStage == 2 || !aboard) want = Protect;
                 else
                 {
                     // Defending: she runs to you when you are further off and stands by you
@@ -283,10 +283,10 @@ namespace GalroLin
                     bool walking = IsGait(_state);
                     if (dist > (walking ? 1.6f : 2.2f) && Time.time >= _blockedUntil)
                     {
-                        want = 7;
+                        want = Trot;
                         goal = PlayerFeet();
                     }
-                    else want = 9;
+                    else want = Defend;
                 }
             }
             else
@@ -298,7 +298,7 @@ namespace GalroLin
                 else if (aboard && Time.time < _petUntil)
                 {
                     ClearShelter();
-                    want = 3;
+                    want = Lie;
                 }
                 else
                 {
@@ -316,25 +316,25 @@ namespace GalroLin
             // A goal she was just blocked from is not walked to for a while.
             if (IsGait(want) && goal.HasValue && Time.time < _blockedUntil)
             {
-                want = PirateStage == 3 ? 9 : 0;
+                want = PirateStage == 3 ? Defend : Idle;
                 goal = null;
             }
 
             if (IsGait(want) && goal.HasValue && WalkCol != null && aboard)
             {
-                _stepSpeed = want == 8 ? BraceSpeed : want == 7 ? TrotSpeed : Speed;
+                _stepSpeed = want == Brace ? BraceSpeed : want == Trot ? TrotSpeed : Speed;
                 Vector3 target = goal.Value;
                 float arrive = 0.55f;
                 bool reached = false;
                 // With a deck map she follows a route round walls and up or down stairs.
-                bool rerouted = false, stairs = false;
+                bool routed = false, stairs = false;
                 if (_map != null && _map.Ready)
                 {
-                    rerouted = RouteTarget(goal.Value, out target);
-                    stairs = rerouted && StairsAhead();
-                    if (rerouted && !_routeReached && _wp >= _route.Count - 1
+                    routed = RouteTarget(goal.Value, out target);
+                    stairs = routed && StairsAhead();
+                    if (routed && !_routeReached && _wp >= _route.Count - 1
                         && Flat(_route[_route.Count - 1] - _pos).magnitude < 0.35f)
-                    { want = PirateStage == 3 ? 9 : 0; _atEnd = true; }
+                    { want = PirateStage == 3 ? Defend : Idle; _atEnd = true; }
                     arrive = Mathf.Clamp(Flat(target - _pos).magnitude + 0.15f, 0.25f, 0.55f);
                 }
                 if (IsGait(want))
@@ -343,14 +343,14 @@ namespace GalroLin
                     {
                         if (NoHeadway())
                         {
-                            GiveWayUp(rerouted, target);
-                            want = PirateStage == 3 ? 9 : 0;
+                            GiveWayUp(routed, target);
+                            want = PirateStage == 3 ? Defend : Idle;
                         }
                         else if (stairs) BeginStairs();
-                        else if (Step(target, dt, arrive, rerouted)) _stepFails = 0;
+                        else if (Step(target, dt, arrive, routed)) _stepFails = 0;
                         else
                         {
-                            if (rerouted)
+                            if (routed)
                             {
                                 _map.Shut(_pos + Flat(target - _pos).normalized * 0.25f, 15f);
                                 _replanAt = 0f;
@@ -359,7 +359,7 @@ namespace GalroLin
                             else _blockedUntil = Time.time + 2f;
                             _stepFails++;
                             if (_stepFails >= 8) { _stepFails = 0; _atEnd = true; }
-                            want = PirateStage == 3 ? 9 : 0;
+                            want = PirateStage == 3 ? Defend : Idle;
                         }
                     }
                     else if (AnimIs("Idle")) Turn(target - _pos, 140f * dt);
@@ -368,11 +368,11 @@ namespace GalroLin
             else
             {
                 if (IsGait(want))
-                    want = _rough ? 3 : 0;
+                    want = _rough ? Lie : Idle;
                 _route = null;
                 if (_line != null && _line.enabled) _line.enabled = false;
                 // At heel and standing idle, she turns to watch you.
-                if (PirateStage == 0 && want == 0 && aboard && Cmd == Command.Heel && !_severe && AnimIs("Idle"))
+                if (PirateStage == 0 && want == Idle && aboard && Cmd == Command.Heel && !_severe && AnimIs("Idle"))
                     Turn(pl - _pos, 90f * dt);
             }
 
@@ -381,11 +381,11 @@ namespace GalroLin
                 Turn(WorldBoat.InverseTransformPoint(ThreatPos) - _pos, 120f * dt);
 
             // While she is calling for you she sits up rather than lying down.
-            if (_callUntil > Time.time && !aboard && !hungry && PirateStage == 0 && !_rough && !_severe && (want == 3 || want == 4)) want = 2;
+            if (_callUntil > Time.time && !aboard && !hungry && PirateStage == 0 && !_rough && !_severe && (want == Lie || want == Curl)) want = Sit;
 
             SetState(want);
             float size = P != null ? P.SizeNow : 1f;
-            _anim.SetFloat("WalkSpeed", (want == 8 ? BraceSpeed / BaseBrace : want == 7 ? TrotSpeed / BaseTrot : Speed / BaseWalk) / size);
+            _anim.SetFloat("WalkSpeed", (want == Brace ? BraceSpeed / BaseBrace : want == Trot ? TrotSpeed / BaseTrot : Speed / BaseWalk) / size);
             Place(dt);
 
             UpdateVoice(hungry, aboard, dt);
@@ -395,7 +395,7 @@ namespace GalroLin
         internal bool Defending { get { return PirateStage == 3; } }
 
         // The gaits: walk, trot and the low storm walk.
-        private static bool IsGait(int s) { return s == 1 || s == 7 || s == 8; }
+        private static bool IsGait(int s) { return s == Walk || s == Trot || s == Brace; }
 
         // Memory for the rest logic, which runs every frame.
         private int _pose = -1;
@@ -413,15 +413,15 @@ namespace GalroLin
 
         private int Gait(bool far)
         {
-            return _rough ? 8 : far ? 7 : 1;
+            return _rough ? Brace : far ? Trot : Walk;
         }
 
         /// <summary>Standing at first, then lying down, and asleep after a long wait in calm weather.</summary>
         private int Waiting()
         {
             float wait = Time.time - _waitSince;
-            if (wait < 10f) return _rough ? 3 : 0;
-            return wait >= 180f && !_rough ? 4 : 3;
+            if (wait < 10f) return _rough ? Lie : Idle;
+            return wait >= 180f && !_rough ? Curl : Lie;
         }
 
         /// <summary>Settles into one of two rest poses and holds it, switching now and then.</summary>
@@ -446,7 +446,7 @@ namespace GalroLin
                 return Gait(_trotting);
             }
             _trotting = false;
-            return _rough ? 3 : 0;
+            return _rough ? Lie : Idle;
         }
 
         /// <summary>Stay means held: if she is off her spot she walks back to it, and from there
@@ -461,7 +461,7 @@ namespace GalroLin
             {
                 GalroLinPlugin.Log.LogInfo("GalroLin: she has stayed long enough and gives it up.");
                 SetFree();
-                return 0;
+                return Idle;
             }
             if (!_stayHeld)
             {
@@ -469,10 +469,10 @@ namespace GalroLin
                 else if (_atEnd || (Flat(_stayAt - _pos).magnitude < 0.4f && Mathf.Abs(H(_stayAt) - H(_pos)) < 0.6f)) { _stayHeld = true; _atEnd = false; }
                 else { goal = _stayAt; return Gait(false); }
             }
-            if (_rough) return 3;
-            if (_stayTime < 180f) return 2;
-            if (_stayTime < 600f) return Rest(2, 3, 40f, 120f);
-            return Rest(3, 4, 60f, 180f);
+            if (_rough) return Lie;
+            if (_stayTime < 180f) return Sit;
+            if (_stayTime < 600f) return Rest(Sit, Lie, 40f, 120f);
+            return Rest(Lie, Curl, 60f, 180f);
         }
 
         /// <summary>Lets her off on her own: wandering between spots on deck and resting in them.</summary>
@@ -484,7 +484,7 @@ namespace GalroLin
             _atEnd = false;
             _waitSince = Time.time;
             _wanderRestUntil = Time.time + UnityEngine.Random.Range(5f, 25f);
-            _restPose = 0;
+            _restPose = Idle;
         }
 
         private int WantSleep(bool aboard, out Vector3? goal)
@@ -498,7 +498,7 @@ namespace GalroLin
                 else if (_atEnd || (Flat(spot - _pos).magnitude < 0.4f && Mathf.Abs(H(spot) - H(_pos)) < 0.6f)) { _atSpot = true; _atEnd = false; }
                 else { goal = spot; return Gait(Flat(spot - _pos).magnitude > TrotAt * 2f); }
             }
-            return _rough ? 3 : Rest(3, 4, 120f, 360f);
+            return _rough ? Lie : Rest(Lie, Curl, 120f, 360f);
         }
 
         private int WantFree(bool aboard, Vector3 pl, out Vector3? goal)
@@ -516,7 +516,7 @@ namespace GalroLin
                     _atEnd = false;
                     _wanderRestUntil = Time.time + UnityEngine.Random.Range(30f, 150f);
                     float r = UnityEngine.Random.value;
-                    _restPose = r < 0.34f ? 0 : r < 0.67f ? 2 : 3;
+                    _restPose = r < 0.34f ? Idle : r < 0.67f ? Sit : Lie;
                 }
                 else { goal = _wanderGoal; return Gait(_wanderTrot); }
             }
@@ -541,7 +541,7 @@ namespace GalroLin
                     }
                 }
             }
-            return _rough ? 3 : _restPose;
+            return _rough ? Lie : _restPose;
         }
 
         // -- night ---------------------------------------------------------------
@@ -572,12 +572,12 @@ namespace GalroLin
             _lastHour = now;
         }
 
-        protected override void SeaRead(float heave, string w, float lerp)
+        protected override void SeaRead(float heave, string weather, float lerp)
         {
             if (P.LogReadings.Value && Time.time >= _seaLogAt)
             {
                 _seaLogAt = Time.time + 5f;
-                GalroLinPlugin.Log.LogInfo("GalroLin readings: tilt " + _tilt.ToString("F1") + ", peak " + _tiltPeak.ToString("F1") + ", heave " + heave.ToString("F2") + " m, weather " + w + " " + lerp.ToString("F2") + ", rain " + GameState.rainIntensity.ToString("F2") + ", wind " + Wind.currentWind.magnitude.ToString("F1") + " -> rough " + _rough + ", severe " + _severe + "; pirates " + PirateStage + ", food " + P.Food.ToString("F0") + ", told " + Cmd.ToString() + ", state " + _state + ", age " + P.AgeDays + " of " + P.YearDays + ", phase " + P.Phase + ", size " + P.SizeNow.ToString("F2"));
+                GalroLinPlugin.Log.LogInfo("GalroLin readings: tilt " + _tilt.ToString("F1") + ", peak " + _tiltPeak.ToString("F1") + ", heave " + heave.ToString("F2") + " m, weather " + weather + " " + lerp.ToString("F2") + ", rain " + GameState.rainIntensity.ToString("F2") + ", wind " + Wind.currentWind.magnitude.ToString("F1") + " -> rough " + _rough + ", severe " + _severe + "; pirates " + PirateStage + ", food " + P.Food.ToString("F0") + ", told " + Cmd.ToString() + ", state " + _state + ", age " + P.AgeDays + " of " + P.YearDays + ", phase " + P.Phase + ", size " + P.SizeNow.ToString("F2"));
             }
         }
 
@@ -600,8 +600,8 @@ namespace GalroLin
                 if (aboard && _map != null && _map.Ready)
                 {
                     bool under;
-                    bool route = false;
-                    if (_hasShelter) { _map.Route(_pos, _shelterAt, out route); if (!route) _hasShelter = false; }
+                    bool way = false;
+                    if (_hasShelter) { _map.Route(_pos, _shelterAt, out way); if (!way) _hasShelter = false; }
                     if (!_hasShelter)
                     {
                         _hasShelter = _map.Shelter(_pos, 40f, out _shelterAt, out under);
@@ -616,10 +616,10 @@ namespace GalroLin
                 if (!_hasShelter) _inShelter = true;
                 else if (!aboard) { _pos = _shelterAt; _shownH = H(_pos); _inShelter = true; }
                 else if (_atEnd || (Flat(_shelterAt - _pos).magnitude < 0.4f && Mathf.Abs(H(_shelterAt) - H(_pos)) < 0.6f)) { _inShelter = true; _atEnd = false; }
-                else { goal = _shelterAt; return 8; }
+                else { goal = _shelterAt; return Brace; }
             }
             _shiver = _inShelter; // she shivers once she is in shelter
-            return 4;
+            return Curl;
         }
 
         /// <summary>
@@ -664,11 +664,11 @@ namespace GalroLin
             _far.maxDistance = FarVoice;
             _lastAboard = Time.time; // the time alone counts from now
             // Load everything ahead of when it is first heard, so the first bark is a bark.
-            if (GalroLinPlugin.Instance != null) GalroLinPlugin.Instance.StartCoroutine(DogSounds.LoadAll());
+            if (GalroLinPlugin.Instance != null) GalroLinPlugin.Instance.StartCoroutine(DogSounds.LoadDog());
         }
 
         /// <summary>Her sound volume from the settings.</summary>
-        private float Volume { get { return P != null ? Mathf.Clamp01(P.SoundVolume.Value) : StairPace; } }
+        private float Volume { get { return P != null ? Mathf.Clamp01(P.SoundVolume.Value) : 0.8f; } }
 
         /// <summary>Puppy whines, one picked at random.</summary>
         private static readonly string[] PupWhines = { "puppy_whine", "puppy_whine2", "puppy_whine3", "puppy_whine4" };
@@ -705,7 +705,7 @@ namespace GalroLin
             if (_loop == null) return;
             bool pup = P != null && P.PuppyVoice;
             float now = Time.unscaledTime;
-            _loop.pitch = _far.pitch = _voice.pitch = pup ? 1f : 1f / Pup;
+            _loop.pitch = _far.pitch = _voice.pitch = pup ? 1f : 1f / GrowthScale;
             if (aboard) _lastAboard = Time.time;
 
             bool calm = PirateStage == 0 && !starved;
@@ -839,7 +839,7 @@ namespace GalroLin
             // The board floats above her head, lower when she lies down.
             Vector3 away = cam.transform.position - transform.position; away.y = 0f;
             Vector3 side = Vector3.Cross(Vector3.up, away.normalized);
-            float h = Mathf.Max(0.55f, (_state == 4 ? 0.62f : _state == 3 ? 0.82f : 1.02f) * (P != null ? P.Growth : 1f));
+            float h = Mathf.Max(0.55f, (_state == Curl ? 0.62f : _state == Lie ? 0.82f : 1.02f) * (P != null ? P.Growth : 1f));
             Vector3 at = transform.position + Vector3.up * h + away.normalized * 0.25f - side * 0.3f;
             _board.transform.position = at;
             Vector3 toCam = at - cam.transform.position;
@@ -983,15 +983,15 @@ namespace GalroLin
             if (_box == null) return;
             switch (_state)
             {
-                case 2:
+                case Sit:
                     _box.center = new Vector3(0f, 0.45f, 0.05f);
                     _box.size = new Vector3(0.38f, 0.9f, 0.7f);
                     break;
-                case 3:
+                case Lie:
                     _box.center = new Vector3(0f, 0.24f, 0.02f);
                     _box.size = new Vector3(0.34f, 0.5f, 1.2f);
                     break;
-                case 4:
+                case Curl:
                     _box.center = new Vector3(0f, 0.17f, 0f);
                     _box.size = new Vector3(0.34f, 0.36f, 1.25f);
                     break;

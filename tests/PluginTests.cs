@@ -23,7 +23,7 @@ namespace GalroLin.Tests
         {
             using (var game = new Game())
             {
-                game.Plugin.StartCoroutine(DogSounds.LoadAll());
+                game.Plugin.StartCoroutine(DogSounds.LoadDog());
                 game.Do("wait 2");
                 var bark = DogSounds.Clip("barking");
                 Assert.NotNull(bark);

@@ -33,7 +33,7 @@ namespace GalroLin
         // Asked for already, loaded or not, so that no file is read twice.
         private static readonly HashSet<string> Asked = new HashSet<string>();
 
-        internal static IEnumerator LoadAll()
+        internal static IEnumerator LoadDog()
         {
             return Load(Dog);
         }
