@@ -38,7 +38,7 @@ namespace GalroLin
         private readonly Transform _walk;
         private readonly Func<Collider, bool> _mine;
         private readonly Vector3 _up;
-        private readonly Vector3 _a, _b, _o;
+        private readonly Vector3 _along, _across, _origin;
         private readonly float _top, _bottom;     // the map's vertical range (local up)
         private readonly int _ni, _nj;            // grid dimensions
         private readonly List<int>[] _cells;      // per-column spot indices
@@ -55,8 +55,8 @@ namespace GalroLin
         // Links between a tread and a floor spot beside it.
         private readonly HashSet<long> _links = new HashSet<long>();
         // Floors too tight for her body, kept while flights are looked for.
-        private readonly List<Vector3> _tPos = new List<Vector3>();
-        private readonly List<int> _tCol = new List<int>();
+        private readonly List<Vector3> _tightPos = new List<Vector3>();
+        private readonly List<int> _tightCol = new List<int>();
         // Spots she can hop between when neither is a stair.
         private readonly HashSet<long> _hops = new HashSet<long>();
         private int[] _patchOf = new int[0];
@@ -65,8 +65,8 @@ namespace GalroLin
         // Patches that a hop leads up onto.
         private readonly HashSet<int> _raised = new HashSet<int>();
         // The size of the level each spot belongs to.
-        private int[] _level = new int[0];
-        private string Stats2 = "";
+        private int[] _levelSize = new int[0];
+        private string _stairReport = "";
         // Every counted collider's pose the last time the map was read.
         private readonly Dictionary<Collider, Pose> _poses = new Dictionary<Collider, Pose>();
         internal bool Ready;
@@ -87,16 +87,16 @@ namespace GalroLin
             _up = up.normalized;
             _mine = mine;
             _pet = pet ?? PetBody.Dog;
-            _a = (longAxis - _up * Vector3.Dot(longAxis, _up)).normalized;
-            _b = Vector3.Cross(_up, _a).normalized;
+            _along = (longAxis - _up * Vector3.Dot(longAxis, _up)).normalized;
+            _across = Vector3.Cross(_up, _along).normalized;
             float minA = float.MaxValue, maxA = float.MinValue;
             float minB = float.MaxValue, maxB = float.MinValue;
             float minH = float.MaxValue, maxH = float.MinValue;
             for (int k = 0; k < 8; k++)
             {
                 Vector3 corner = new Vector3((k & 1) == 0 ? min.x : max.x, (k & 2) == 0 ? min.y : max.y, (k & 4) == 0 ? min.z : max.z);
-                float ca = Vector3.Dot(corner, _a);
-                float cb = Vector3.Dot(corner, _b);
+                float ca = Vector3.Dot(corner, _along);
+                float cb = Vector3.Dot(corner, _across);
                 float ch = Vector3.Dot(corner, _up);
                 minA = Mathf.Min(minA, ca);
                 maxA = Mathf.Max(maxA, ca);
@@ -107,7 +107,7 @@ namespace GalroLin
             }
             minA = Mathf.Floor(minA / Cell) * Cell;
             minB = Mathf.Floor(minB / Cell) * Cell;
-            _o = _a * minA + _b * minB;
+            _origin = _along * minA + _across * minB;
             _ni = Mathf.Clamp(Mathf.CeilToInt((maxA - minA) / Cell), 1, 600);
             _nj = Mathf.Clamp(Mathf.CeilToInt((maxB - minB) / Cell), 1, 400);
             _top = Mathf.Min(maxH + 0.5f, hi);
@@ -122,14 +122,14 @@ namespace GalroLin
 
         private Vector3 ColumnFlat(int i, int j)
         {
-            return _o + _a * ((i + 0.5f) * Cell) + _b * ((j + 0.5f) * Cell);
+            return _origin + _along * ((i + 0.5f) * Cell) + _across * ((j + 0.5f) * Cell);
         }
 
         private bool ColumnOf(Vector3 local, out int i, out int j)
         {
-            Vector3 d = local - _o;
-            i = Mathf.FloorToInt(Vector3.Dot(d, _a) / Cell);
-            j = Mathf.FloorToInt(Vector3.Dot(d, _b) / Cell);
+            Vector3 d = local - _origin;
+            i = Mathf.FloorToInt(Vector3.Dot(d, _along) / Cell);
+            j = Mathf.FloorToInt(Vector3.Dot(d, _across) / Cell);
             return i >= 0 && j >= 0 && i < _ni && j < _nj;
         }
 
@@ -164,8 +164,8 @@ namespace GalroLin
                     }
                     foreach (Vector3 p in tight)
                     {
-                        _tPos.Add(p);
-                        _tCol.Add(c);
+                        _tightPos.Add(p);
+                        _tightCol.Add(c);
                     }
                     if (slice.Elapsed.TotalMilliseconds >= msPerFrame)
                     {
@@ -189,7 +189,7 @@ namespace GalroLin
                 }
                 catch (Exception e)
                 {
-                    Stats2 = "; looking for stairs failed: " + e.Message;
+                    _stairReport = "; looking for stairs failed: " + e.Message;
                 }
                 if (!more) break;
                 sw.Stop();
@@ -203,22 +203,22 @@ namespace GalroLin
             foreach (List<int> cell in _cells)
                 if (cell != null && cell.Count > 1) stacked++;
             Reading = _ni + " x " + _nj + " columns of " + Cell + " m, heights " + _bottom.ToString("F1") + " to " + _top.ToString("F1")
-                + " m, " + floors + " floor(s) met, " + spots + " spot(s) where she fits, " + stacked + " column(s) with two decks or more" + Stats2;
+                + " m, " + floors + " floor(s) met, " + spots + " spot(s) where she fits, " + stacked + " column(s) with two decks or more" + _stairReport;
             Stats = Reading + "; " + sw.Elapsed.TotalMilliseconds.ToString("F0") + " ms of work over " + frames + " frames";
         }
 
         private IEnumerator FindFlights()
         {
             int nSpots = _pos.Count;
-            int total = nSpots + _tPos.Count;
+            int total = nSpots + _tightPos.Count;
             int work = 0;
             float[] hs = new float[total];
             int[] cols = new int[total];
             List<int>[] byCol = new List<int>[_cells.Length];
             for (int s = 0; s < total; s++)
             {
-                hs[s] = H(s < nSpots ? _pos[s] : _tPos[s - nSpots]);
-                cols[s] = s < nSpots ? _col[s] : _tCol[s - nSpots];
+                hs[s] = H(s < nSpots ? _pos[s] : _tightPos[s - nSpots]);
+                cols[s] = s < nSpots ? _col[s] : _tightCol[s - nSpots];
                 if (byCol[cols[s]] == null) byCol[cols[s]] = new List<int>(3);
                 byCol[cols[s]].Add(s);
             }
@@ -330,8 +330,8 @@ namespace GalroLin
                 {
                     if (!floor[t]) continue;
                     float dh = hs[s] - hs[t];
-                    if (dh >= -0.04f && dh <= StairClimb) low[s] = Mathf.Min(low[s], hs[t]);
-                    if (-dh >= -0.04f && -dh <= StairClimb) high[s] = Mathf.Max(high[s], hs[t]);
+                    if (dh >= -Level && dh <= StairClimb) low[s] = Mathf.Min(low[s], hs[t]);
+                    if (-dh >= -Level && -dh <= StairClimb) high[s] = Mathf.Max(high[s], hs[t]);
                 }
             }
             for (int s = 0; s < total; s++)
@@ -345,7 +345,7 @@ namespace GalroLin
                 {
                     if (!node[t]) continue;
                     float dh = hs[t] - hs[s];
-                    if (dh > StairClimb || dh <= -0.04f) continue;
+                    if (dh > StairClimb || dh <= -Level) continue;
                     int flat = dh < Level ? steps[s] + 1 : 0;
                     if (flat <= MaxLevel && low[s] <= low[t] + 0.001f && (low[s] < low[t] - 0.001f || flat < steps[t]))
                     {
@@ -369,7 +369,7 @@ namespace GalroLin
                 {
                     if (!node[t]) continue;
                     float dh = hs[s] - hs[t];
-                    if (dh > StairClimb || dh <= -0.04f) continue;
+                    if (dh > StairClimb || dh <= -Level) continue;
                     int flat = dh < Level ? steps[s] + 1 : 0;
                     if (flat <= MaxLevel && high[s] >= high[t] - 0.001f && (high[s] > high[t] + 0.001f || flat < steps[t]))
                     {
@@ -435,7 +435,7 @@ namespace GalroLin
                 int nHead = 0;
                 foreach (int s in group)
                 {
-                    Vector3 p = s < nSpots ? _pos[s] : _tPos[s - nSpots];
+                    Vector3 p = s < nSpots ? _pos[s] : _tightPos[s - nSpots];
                     if (hs[s] <= lo + 0.1f)
                     {
                         footSum += Flat(p);
@@ -470,7 +470,7 @@ namespace GalroLin
                     gather(cols[s]);
                     foreach (int t in round)
                     {
-                        if (floor[t] && Mathf.Abs(hs[t] - hs[s]) <= StairClimb && WayClear(s < nSpots ? _pos[s] : _tPos[s - nSpots], _pos[t]))
+                        if (floor[t] && Mathf.Abs(hs[t] - hs[s]) <= StairClimb && WayClear(s < nSpots ? _pos[s] : _tightPos[s - nSpots], _pos[t]))
                         {
                             ways.Add(new KeyValuePair<int, int>(s, t));
                             if (hs[t] < mid) atFoot = true;
@@ -496,8 +496,8 @@ namespace GalroLin
                     else
                     {
                         int index = _pos.Count;
-                        int c = _tCol[s - nSpots];
-                        _pos.Add(_tPos[s - nSpots]);
+                        int c = _tightCol[s - nSpots];
+                        _pos.Add(_tightPos[s - nSpots]);
                         _col.Add(c);
                         _stair.Add(true);
                         if (_cells[c] == null) _cells[c] = new List<int>(2);
@@ -559,8 +559,8 @@ namespace GalroLin
             }
             yield return null;
 
-            _tPos.Clear();
-            _tCol.Clear();
+            _tightPos.Clear();
+            _tightCol.Clear();
             yield return null;
 
             // The walkable areas, by the links she can actually take.
@@ -598,7 +598,7 @@ namespace GalroLin
             areas.Sort((x, y) => y.Key.CompareTo(x.Key));
             for (int k = 0; k < areas.Count && k < 5; k++)
                 biggest.Add(areas[k].Value);
-            Stats2 = "; " + flights.Count + " flight(s) of stairs"
+            _stairReport = "; " + flights.Count + " flight(s) of stairs"
                 + (flights.Count > 0 ? " (" + string.Join("; ", flights.ToArray()) + ")" : "")
                 + (turned + stuck > 0 ? ", turned down: " + turned + " too steep or level, " + stuck + " with no way on at one end (" + string.Join("; ", refused.ToArray()) + ")" : "")
                 + "; walkable areas, biggest first: " + string.Join(", ", biggest.ToArray())
@@ -650,7 +650,7 @@ namespace GalroLin
                 }
                 foreach (int s in patch) size[s] = patch.Count;
             }
-            _level = size;
+            _levelSize = size;
         }
 
         // Spots off a flight that are too small a level to rest on become treads of it.
@@ -892,7 +892,7 @@ namespace GalroLin
 
         private bool Rests(int s)
         {
-            return !_stair[s] && (s >= _level.Length || _level[s] >= MinRest);
+            return !_stair[s] && (s >= _levelSize.Length || _levelSize[s] >= MinRest);
         }
 
         private IEnumerator FloodAreas()
@@ -1017,9 +1017,9 @@ namespace GalroLin
                     foreach (int s in _cells[c])
                         column.Add(new KeyValuePair<float, char>(H(_pos[s]), _stair[s] ? 's' : Rests(s) ? 'F' : 'f'));
                 }
-                for (int t = 0; t < _tCol.Count; t++)
+                for (int t = 0; t < _tightCol.Count; t++)
                 {
-                    if (_tCol[t] == c) column.Add(new KeyValuePair<float, char>(H(_tPos[t]), 'T'));
+                    if (_tightCol[t] == c) column.Add(new KeyValuePair<float, char>(H(_tightPos[t]), 'T'));
                 }
                 if (column.Count == 0) continue;
                 column.Sort((x, y) => y.Key.CompareTo(x.Key));
@@ -1186,7 +1186,7 @@ namespace GalroLin
             group.AddRange(kept);
         }
 
-        private float FlightWidth(List<int> group, int nf, Vector3 foot, Vector3 head)
+        private float FlightWidth(List<int> group, int nSpots, Vector3 foot, Vector3 head)
         {
             Vector3 along = Flat(head - foot);
             if (along.sqrMagnitude < 0.0001f) return 0f;
@@ -1195,7 +1195,7 @@ namespace GalroLin
             float max = float.MinValue;
             foreach (int s in group)
             {
-                float d = Vector3.Dot(s < nf ? _pos[s] : _tPos[s - nf], across);
+                float d = Vector3.Dot(s < nSpots ? _pos[s] : _tightPos[s - nSpots], across);
                 min = Mathf.Min(min, d);
                 max = Mathf.Max(max, d);
             }
@@ -1831,8 +1831,8 @@ namespace GalroLin
 
         private bool Walled(Vector3 floorWorld)
         {
-            Vector3 along = _walk.TransformDirection(_a);
-            Vector3 across = _walk.TransformDirection(_b);
+            Vector3 along = _walk.TransformDirection(_along);
+            Vector3 across = _walk.TransformDirection(_across);
             foreach (Vector3 dir in new Vector3[] { along, -along, across, -across })
             {
                 int n = Physics.RaycastNonAlloc(floorWorld + Vector3.up * 0.3f, dir, _hits, 0.55f, -1, QueryTriggerInteraction.Ignore);

@@ -368,9 +368,9 @@ namespace GalroLin
                 Vector3 f = Vector3.forward - up * Vector3.Dot(Vector3.forward, up);
                 Vector3 horiz = f.sqrMagnitude > 0.5f ? f.normalized
                                     : (Vector3.up - up * Vector3.Dot(Vector3.up, up)).normalized;
-                Vector3 long2 = Vector3.Cross(up, horiz);
-                Vector3 long3 = Mathf.Abs(Vector3.Dot(max - min, horiz)) >= Mathf.Abs(Vector3.Dot(max - min, long2))
-                    ? horiz : long2;
+                Vector3 side = Vector3.Cross(up, horiz);
+                Vector3 along = Mathf.Abs(Vector3.Dot(max - min, horiz)) >= Mathf.Abs(Vector3.Dot(max - min, side))
+                    ? horiz : side;
 
                 float low = float.MaxValue;
                 for (int i = 0; i < 8; i++)
@@ -383,7 +383,7 @@ namespace GalroLin
                 Func<Collider, bool> usable = col => col != null && !col.isTrigger && walk != null
                                                     && col.transform.IsChildOf(walk)
                                                     && col != Refs.charController;
-                DeckMap map = new DeckMap(walk, up, long3, min, max, low - 1f, low + 12f, usable,
+                DeckMap map = new DeckMap(walk, up, along, min, max, low - 1f, low + 12f, usable,
                                           PetBody.Dog);
                 IEnumerator e = map.Build(3f);
                 while (true)

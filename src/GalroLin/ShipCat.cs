@@ -24,7 +24,7 @@ namespace GalroLin
         private const float StairPace = 0.8f;
 
         // the pounce clip: its length in frames, and the frames between which she travels
-        private const float PounceFrames = 82f, LeapFrom = 46f, LeapTo = 59f;
+        private const float PounceFrames = 82f, LeapStartFrame = 46f, LeapEndFrame = 59f;
         // the reach and the height of the pounce at size one
         private const float LeapM = 0.6f, LeapHigh = 0.62f;
         private bool _hopping;
@@ -150,9 +150,9 @@ namespace GalroLin
             Transform under = boat.boatModel != null ? boat.boatModel : boat.transform;
             var holder = new GameObject("GalroLin ship's cat");
             holder.transform.SetParent(under, false);
-            Vector3 world = under.lossyScale;
-            if (Mathf.Abs(world.x - 1f) > 0.01f || Mathf.Abs(world.y - 1f) > 0.01f || Mathf.Abs(world.z - 1f) > 0.01f)
-                holder.transform.localScale = new Vector3(1f / world.x, 1f / world.y, 1f / world.z);
+            Vector3 scale = under.lossyScale;
+            if (Mathf.Abs(scale.x - 1f) > 0.01f || Mathf.Abs(scale.y - 1f) > 0.01f || Mathf.Abs(scale.z - 1f) > 0.01f)
+                holder.transform.localScale = new Vector3(1f / scale.x, 1f / scale.y, 1f / scale.z);
             GameObject model = Instantiate(prefab, holder.transform, false);
             model.name = "Ship's cat";
             model.transform.localPosition = Vector3.zero;
@@ -272,7 +272,7 @@ namespace GalroLin
                 // on the stairs or hopping the steps
                 ClimbStairs(dt);
                 SetState(_hopping ? Trot : Walk);
-                _anim.SetFloat("WalkSpeed", ((_hopping ? TrotSpeed / BaseTrot : Speed * StairPace / BaseWalk)) / Size);
+                _anim.SetFloat("WalkSpeed", (_hopping ? TrotSpeed / BaseTrot : Speed * StairPace / BaseWalk) / Size);
                 Place(dt);
                 UpdateVoice(false, dt);
                 return;
@@ -283,7 +283,7 @@ namespace GalroLin
             else { LeaveStorm(); want = InTheCalm(aboard, dt); }
             SetState(want);
             // the model runs AT her size - its clips are scaled against that
-            _anim.SetFloat("WalkSpeed", ((want == Trot ? TrotSpeed / BaseTrot : Speed / BaseWalk)) / Size);
+            _anim.SetFloat("WalkSpeed", (want == Trot ? TrotSpeed / BaseTrot : Speed / BaseWalk) / Size);
             Place(dt);
             UpdateVoice(aboard && Time.time < _petUntil, dt);
             if (Time.time >= _boxAt) { _boxAt = Time.time + 0.5f; SizeBox(); }
@@ -355,7 +355,7 @@ namespace GalroLin
             {
                 if (_tripCheck > 0f && (_pos - _tripFrom).sqrMagnitude < 0.16f) { _tripCheck = 0f; return true; }
                 _tripFrom = _pos;
-                _tripCheck = Time.time + PetSeconds;
+                _tripCheck = Time.time + 15f;
             }
             if (Time.time < _blockedUntil) { gait = Idle; return false; }
             Vector3 target = goal;
@@ -368,7 +368,7 @@ namespace GalroLin
                 else if (Step(target, dt, Mathf.Clamp(Flat(target - _pos).magnitude + 0.08f, 0.12f, 0.3f), true)) _stepFails = 0;
                 else
                 {
-                    _map.Shut(_pos + Flat(target - _pos).normalized * 0.2f, PetSeconds);
+                    _map.Shut(_pos + Flat(target - _pos).normalized * 0.2f, 15f);
                     _replanAt = 0f;
                     _blockedUntil = Time.time + 0.5f;
                     gait = Idle;
@@ -529,9 +529,9 @@ namespace GalroLin
             if (Time.time >= _poseUntil)
             {
                 // at night she mostly curls up asleep
-                float hoursUnit = Sun.sun != null ? Sun.sun.localTime : 12f;
+                float hour = Sun.sun != null ? Sun.sun.localTime : 12f;
                 float roll = UnityEngine.Random.value;
-                bool night = hoursUnit >= 21f || hoursUnit < 6f;
+                bool night = hour >= 21f || hour < 6f;
                 if (_pose == Groom) { _pose = Sit; _poseUntil = Time.time + UnityEngine.Random.Range(5f, 20f); }
                 else if (night) { _pose = roll < 0.85f ? Curl : Lie; _poseUntil = Time.time + UnityEngine.Random.Range(90f, 300f); }
                 else if (roll < 0.3f) { _pose = Curl; _poseUntil = Time.time + UnityEngine.Random.Range(60f, 240f); }
@@ -566,10 +566,10 @@ namespace GalroLin
                 return;
             }
             // nothing reachable: out of sight and cut off from the main deck she is moved there; otherwise she stays and tries again in a minute
-            if (!InSight && _map.MainDeck(out Vector3 up, free) && !_map.InReach(_pos, up))
+            if (!InSight && _map.MainDeck(out Vector3 mainSpot, free) && !_map.InReach(_pos, mainSpot))
             {
-                GalroLinPlugin.Log.LogInfo("GalroLin: the cat was shut in at ship-local " + _pos.ToString("F2") + " - she has got out, to " + up.ToString("F2") + ".");
-                _pos = up;
+                GalroLinPlugin.Log.LogInfo("GalroLin: the cat was shut in at ship-local " + _pos.ToString("F2") + " - she has got out, to " + mainSpot.ToString("F2") + ".");
+                _pos = mainSpot;
                 _shownH = H(_pos);
             }
             else _roostUntil = Time.time + 60f;
@@ -718,7 +718,7 @@ namespace GalroLin
         {
             if (!_leaps) return;
             float frame = _anim.GetCurrentAnimatorStateInfo(0).normalizedTime * PounceFrames;
-            _pos = Vector3.Lerp(_leapFrom, _leapTo, Mathf.Clamp01((frame - LeapFrom) / (LeapTo - LeapFrom)));
+            _pos = Vector3.Lerp(_leapFrom, _leapTo, Mathf.Clamp01((frame - LeapStartFrame) / (LeapEndFrame - LeapStartFrame)));
         }
 
         // a hidden trigger box to click her, and to feed her with held food
@@ -870,17 +870,17 @@ namespace GalroLin
             DogButton pb = pet.AddComponent<DogButton>();
             pb.click = GetPetted;
             pb.look = () => "Pet her";
-            var pl = new GameObject("pet label");
-            pl.transform.SetParent(_board.transform, false);
-            pl.transform.localPosition = new Vector3(0f, -0.095f, -0.0075f);
-            TextMesh pt = pl.AddComponent<TextMesh>();
+            var petLabel = new GameObject("pet label");
+            petLabel.transform.SetParent(_board.transform, false);
+            petLabel.transform.localPosition = new Vector3(0f, -0.095f, -0.0075f);
+            TextMesh pt = petLabel.AddComponent<TextMesh>();
             pt.text = "Pet";
             pt.anchor = TextAnchor.MiddleCenter;
             pt.alignment = TextAlignment.Center;
             pt.fontSize = 48;
             pt.characterSize = 0.0115f;
             pt.color = new Color(0.06f, 0.05f, 0.04f);
-            if (f != null) { pt.font = f; if (t != null) pl.GetComponent<MeshRenderer>().sharedMaterial = t; }
+            if (f != null) { pt.font = f; if (t != null) petLabel.GetComponent<MeshRenderer>().sharedMaterial = t; }
         }
 
         private void ShowFood()
