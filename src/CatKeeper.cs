@@ -426,10 +426,10 @@ namespace GalroLin
             _spoilAt = Time.unscaledTime + 5f;
 
             float keep = 1f - Mathf.Clamp01(SpoilCut.Value / 100f);
-            int on = 0;
+            int watched = 0;
 
             // Whether a ship is hers is asked once per ship.
-            var boatOf = new Dictionary<Transform, bool>();
+            var hers = new Dictionary<Transform, bool>();
             foreach (var fs in UnityEngine.Object.FindObjectsOfType<FoodState>())
             {
                 var si = fs.GetComponent<ShipItem>();
@@ -439,11 +439,11 @@ namespace GalroLin
                 // At home the house is her deck.
                 bool mine;
                 if (Cat.Boat is HomeRefs) mine = Cat.ItemIsMine(si);
-                else if (!boatOf.TryGetValue(si.currentActualBoat, out mine))
-                    boatOf[si.currentActualBoat] = mine = Cat.ItemIsMine(si.currentActualBoat);
+                else if (!hers.TryGetValue(si.currentActualBoat, out mine))
+                    hers[si.currentActualBoat] = mine = Cat.ItemIsMine(si.currentActualBoat);
                 if (!mine) { _spoilSeen.Remove(fs); continue; }
 
-                on++;
+                watched++;
                 if (_spoilSeen.TryGetValue(fs, out float was) && fs.spoiled > was)
                 {
                     float g = fs.spoiled - was;
@@ -454,23 +454,23 @@ namespace GalroLin
             }
 
             // Forget items that no longer exist.
-            if (_spoilSeen.Count > on + 64)
+            if (_spoilSeen.Count > watched + 64)
             {
                 var dead = new List<FoodState>();
                 foreach (var fs in _spoilSeen.Keys) if (fs == null) dead.Add(fs);
                 foreach (var fs in dead) _spoilSeen.Remove(fs);
             }
 
-            DishSweep(keep, boatOf);
+            DishSweep(keep, hers);
 
-            var fm = GalroLinPlugin.Instance;
-            if (fm != null && fm.LogReadings.Value)
-                GalroLinPlugin.Log.LogInfo("GalroLin readings: the cat watches " + on + " food(s) aboard the " + Cat.BoatName + ", " + _spoilSaved.ToString("F3") + " of spoiling saved so far.");
+            var plugin = GalroLinPlugin.Instance;
+            if (plugin != null && plugin.LogReadings.Value)
+                GalroLinPlugin.Log.LogInfo("GalroLin readings: the cat watches " + watched + " food(s) aboard the " + Cat.BoatName + ", " + _spoilSaved.ToString("F3") + " of spoiling saved so far.");
         }
 
         // Bowls and soup mugs keep their spoiling in a 'spoil' field of their
         // own: it is slowed the same way.
-        void DishSweep(float keep, Dictionary<Transform, bool> seen)
+        void DishSweep(float keep, Dictionary<Transform, bool> hers)
         {
             foreach (var si in UnityEngine.Object.FindObjectsOfType<ShipItem>())
             {
@@ -478,8 +478,8 @@ namespace GalroLin
                 if (si.currentActualBoat == null && !(Cat.Boat is HomeRefs)) continue;
                 bool mine;
                 if (Cat.Boat is HomeRefs) mine = Cat.ItemIsMine(si);
-                else if (!seen.TryGetValue(si.currentActualBoat, out mine))
-                    seen[si.currentActualBoat] = mine = Cat.ItemIsMine(si.currentActualBoat);
+                else if (!hers.TryGetValue(si.currentActualBoat, out mine))
+                    hers[si.currentActualBoat] = mine = Cat.ItemIsMine(si.currentActualBoat);
                 if (!mine) continue;
 
                 foreach (var mb in si.GetComponents<MonoBehaviour>())
@@ -554,16 +554,16 @@ namespace GalroLin
         // closest to him; with no table, on the floor beside him.
         void BuildTavernCat(Transform scen)
         {
-            var keep = scen.GetComponentInChildren<TavernRumorsDude>(true);
-            if (keep == null)
+            var rumourMan = scen.GetComponentInChildren<TavernRumorsDude>(true);
+            if (rumourMan == null)
             {
                 GalroLinPlugin.Log.LogWarning("GalroLin: no rumour man in Gold Rock City's tavern - no cat there.");
                 return;
             }
 
-            Vector3 kp = keep.transform.position;
+            Vector3 manAt = rumourMan.transform.position;
 
-            Vector3 spot = kp + keep.transform.right * 0.7f;
+            Vector3 spot = manAt + rumourMan.transform.right * 0.7f;
             Transform table = null;
             float best = 2.2f;
             foreach (var t in scen.GetComponentsInChildren<Transform>(true))
@@ -571,16 +571,16 @@ namespace GalroLin
                 if (!t.name.StartsWith("furniture_table_3 ") && t.name != "furniture_table_3") continue;
                 float d = Vector2.Distance(
                     new Vector2(t.position.x, t.position.z),
-                    new Vector2(kp.x, kp.z));
+                    new Vector2(manAt.x, manAt.z));
                 if (d < best) { best = d; table = t; }
             }
 
-            Quaternion faces = Quaternion.LookRotation(keep.transform.right, Vector3.up);
+            Quaternion faces = Quaternion.LookRotation(rumourMan.transform.right, Vector3.up);
             if (table != null && TableTop(table, out Vector3 mid, out float top))
             {
                 // From the table's middle towards him, to the last spot still
                 // on its top, and a little back from the edge.
-                Vector3 d = (kp - mid) - new Vector3(0f, kp.y - mid.y, 0f);
+                Vector3 d = (manAt - mid) - new Vector3(0f, manAt.y - mid.y, 0f);
                 d.y = 0f;
                 d.Normalize();
                 Vector3 last = mid;
@@ -593,9 +593,9 @@ namespace GalroLin
                 last -= d * 0.13f;
 
                 // Moved along his right, if the top has room for her there.
-                Vector3 beside = last + keep.transform.right * 0.25f;
+                Vector3 beside = last + rumourMan.transform.right * 0.25f;
                 if (OnTop(table, beside, top)
-                    && OnTop(table, beside + keep.transform.right * 0.14f, top)
+                    && OnTop(table, beside + rumourMan.transform.right * 0.14f, top)
                     && OnTop(table, beside + d * 0.12f, top))
                     last = beside;
 
@@ -647,19 +647,19 @@ namespace GalroLin
 
             GalroLinPlugin.Log.LogInfo("GalroLin: the tavern's cat sits " +
                 (table != null ? "on '" + table.name + "'" : "on the floor") + " " +
-                Vector3.Distance(spot, kp).ToString("F2") + " m from the rumour man, height " +
-                (spot.y - kp.y).ToString("F2") + " m over his feet.");
+                Vector3.Distance(spot, manAt).ToString("F2") + " m from the rumour man, height " +
+                (spot.y - manAt.y).ToString("F2") + " m over his feet.");
         }
 
         // The bartender's word hangs over the tavern nearest the rumour man.
         void BuildBarSpeech(Transform scen)
         {
-            var keep = scen.GetComponentInChildren<TavernRumorsDude>(true);
+            var rumourMan = scen.GetComponentInChildren<TavernRumorsDude>(true);
             Tavern bar = null;
             float best = float.MaxValue;
             foreach (var t in scen.GetComponentsInChildren<Tavern>(true))
             {
-                float d = keep != null ? Vector3.Distance(t.transform.position, keep.transform.position) : 0f;
+                float d = rumourMan != null ? Vector3.Distance(t.transform.position, rumourMan.transform.position) : 0f;
                 if (d < best) { best = d; bar = t; }
             }
             if (bar == null || bar.roomUI == null)
@@ -762,7 +762,7 @@ namespace GalroLin
             if (held == null) return false;
             if (_fed) { GalroLinPlugin.Note("She has eaten, and will follow you when you go aboard your ship."); return false; }
 
-            if (Worth(held, out bool whole, out ShipItem rations, out string words) <= 0f) return false;
+            if (Worth(held, out bool whole, out ShipItem item, out string words) <= 0f) return false;
 
             if (Cat != null)
             {
@@ -781,7 +781,7 @@ namespace GalroLin
             if (mr != null && _tavernCat != null)
                 AudioSource.PlayClipAtPoint(mr, _tavernCat.transform.position,
                     Mathf.Clamp01(SoundVolume.Value) * Quiet);
-            if (whole) StartCoroutine(EatenNextFrame(rations));
+            if (whole) StartCoroutine(EatenNextFrame(item));
             return whole;
         }
 
@@ -797,7 +797,7 @@ namespace GalroLin
             if (Cat != null && Cat.Sheltering) { GalroLinPlugin.Note("She will not come out until the storm passes."); return false; }
             if (Food >= 97f) { GalroLinPlugin.Note("She is full, and turns away."); return false; }
 
-            float amt = Worth(held, out bool whole, out ShipItem rations, out string words);
+            float amt = Worth(held, out bool whole, out ShipItem item, out string words);
             if (amt <= 0f) return false;
 
             bool wasStarved = Starved;
@@ -807,7 +807,7 @@ namespace GalroLin
             GalroLinPlugin.Log.LogInfo("GalroLin: the cat is fed, " + amt.ToString("F1") + " points, food now " +
                 Food.ToString("F0") + "%." + (wasStarved ? " She is up again." : ""));
             if (Cat != null) Cat.Thanks();
-            if (whole) StartCoroutine(EatenNextFrame(rations));
+            if (whole) StartCoroutine(EatenNextFrame(item));
             return whole;
         }
 
@@ -829,9 +829,9 @@ namespace GalroLin
             var gd = held.GetComponent<Good>();
             if (gd != null && gd.GetMissionIndex() != -1) { GalroLinPlugin.Note("That is cargo: it is promised elsewhere."); return 0f; }
 
-            var fm = GalroLinPlugin.Instance;
-            float strength = fm != null ? Mathf.Max(0f, fm.FeedStrength.Value) : 1f;
-            float meat = fm != null ? Mathf.Max(1f, fm.MeatFactor.Value) : 3f;
+            var plugin = GalroLinPlugin.Instance;
+            float strength = plugin != null ? Mathf.Max(0f, plugin.FeedStrength.Value) : 1f;
+            float meat = plugin != null ? Mathf.Max(1f, plugin.MeatFactor.Value) : 3f;
 
             // Food items: by their energy, meat counting for more.
             var ration = held.GetComponent<ShipItemFood>();
@@ -869,9 +869,9 @@ namespace GalroLin
                 if (fpu == null) continue;
                 float unit = (float)fpu.GetValue(mb);
                 float prot = ppu != null ? (float)ppu.GetValue(mb) : 0f;
-                float eaten = spoil != null ? (float)spoil.GetValue(mb) : 0f;
+                float spoiled = spoil != null ? (float)spoil.GetValue(mb) : 0f;
                 if (item.health <= 0f || unit <= 0f) { GalroLinPlugin.Note("It is empty."); return 0f; }
-                if (eaten > 0.9f) { GalroLinPlugin.Note("Even she will not touch that."); return 0f; }
+                if (spoiled > 0.9f) { GalroLinPlugin.Note("Even she will not touch that."); return 0f; }
                 float amt = unit * item.health * strength * (prot > 0f ? Mathf.Sqrt(meat) : 1f);
                 item.health = 0f;
                 var bot = item.GetComponent<ShipItemBottle>();

@@ -16,8 +16,8 @@ namespace GalroLin
         const string PerchPath = "assets/furstbird/birdperch.prefab";
         const string FlyPath = "assets/furstbird/birdfly.prefab";
         const string SaveKey = "GalroLin.bird";
-        const float SeaMile = 150f;      // game metres (the chart: 60 to the degree, a degree 9 km of game world)
-        const float MsToKnots = 1.944f;
+        internal const float SeaMile = 150f;      // game metres (the chart: 60 to the degree, a degree 9 km of game world)
+        internal const float MsToKnots = 1.944f;
         private enum Stage { None, Visiting, Yours, Leaving }
 
         internal static BirdKeeper Instance;
@@ -70,20 +70,20 @@ namespace GalroLin
             Enabled = cfg.Bind("Bird", "A wild booby may come aboard", true,
                 "Off: no bird comes, and one aboard flies off.");
             BirdName = cfg.Bind("Bird", "Name", "The booby", "What her look text and her messages call her, once she has stayed.");
-            BirdSize = cfg.Bind("Bird", "Size", 1f, new BepInEx.Configuration.ConfigDescription(
+            BirdSize = cfg.Bind("Bird", "Size", 1f, new ConfigDescription(
                 "Against the model: at 1 she stands 55 cm and has 1.52 m of wing.", new AcceptableValueRange<float>(0.7f, 1.5f)));
-            CallVolume = cfg.Bind("Bird", "Call volume (1 to 100)", 50, new BepInEx.Configuration.ConfigDescription(
+            CallVolume = cfg.Bind("Bird", "Call volume (1 to 100)", 50, new ConfigDescription(
                 "Her calls and cries.", new AcceptableValueRange<int>(1, 100)));
-            WingVolume = cfg.Bind("Bird", "Wing volume (1 to 100)", 35, new BepInEx.Configuration.ConfigDescription(
+            WingVolume = cfg.Bind("Bird", "Wing volume (1 to 100)", 35, new ConfigDescription(
                 "Her wingbeats.", new AcceptableValueRange<int>(1, 100)));
             WingsHeardTo = cfg.Bind("Bird", "Her wings are heard out to (m)", 25f,
                 "Full within 3 m, fading to nothing at this distance, so that you hear her fly only when she is " +
                 "close. Her calls carry further: see the next setting. Takes effect the next time she comes aboard.");
-            CallsHeardTo = cfg.Bind("Bird", "Her calls are heard out to (m)", 60f, new BepInEx.Configuration.ConfigDescription(
+            CallsHeardTo = cfg.Bind("Bird", "Her calls are heard out to (m)", 60f, new ConfigDescription(
                 "Full within a thirtieth of this (2 m at 60), half as loud by a seventh (8 m), a quarter by a third " +
                 "(20 m), a tenth by two thirds (40 m), and nothing beyond it. Changes as you listen.",
                 new AcceptableValueRange<float>(10f, 220f)));
-            ChanceAMinute = cfg.Bind("Bird", "Chance a minute that she comes (percent)", 40f, new BepInEx.Configuration.ConfigDescription(
+            ChanceAMinute = cfg.Bind("Bird", "Chance a minute that she comes (percent)", 40f, new ConfigDescription(
                 "High, because the dice only roll in warm open water, under way, with her tries not used up.",
                 new AcceptableValueRange<float>(0f, 100f)));
             ComesOverKnots = cfg.Bind("Bird", "She comes when you sail over (knots)", 3f,
@@ -106,7 +106,7 @@ namespace GalroLin
             SnackMinutes = cfg.Bind("Bird", "She dives for herself about every (minutes)", 15f,
                 "Under way in calm weather, real minutes, give or take a third.");
             SnackFeeds = cfg.Bind("Bird", "A dive feeds her (percent)", 1f,
-                new BepInEx.Configuration.ConfigDescription("What each small fish adds to her food meter.", new AcceptableValueRange<float>(0f, 25f)));
+                new ConfigDescription("What each small fish adds to her food meter.", new AcceptableValueRange<float>(0f, 25f)));
             GoneAfterDays = cfg.Bind("Bird", "At no food she goes after (game days)", 2f,
                 "Then she is gone one morning, gone to look for food. Her tries start again, and she may turn up again.");
 
@@ -117,7 +117,7 @@ namespace GalroLin
             LeavesWithin = cfg.Bind("Bird", "A visitor leaves when slow within (sea miles of land)", 20f,
                 "Becalmed further out than this, she stays. A bird who has stayed stays anywhere.");
             FogAt = cfg.Bind("Bird", "Thick fog at density", 0.015f, "The game's own fog density, where it starts showing its fog effects.");
-            RainAt = cfg.Bind("Bird", "Heavy rain at strength", 0.6f, new BepInEx.Configuration.ConfigDescription(
+            RainAt = cfg.Bind("Bird", "Heavy rain at strength", 0.6f, new ConfigDescription(
                 "How far into the game's rain weather, 0 to 1.", new AcceptableValueRange<float>(0f, 1f)));
 
             FishMinutes = cfg.Bind("Bird", "She brings a fish about every (minutes)", 25f,
@@ -191,8 +191,8 @@ namespace GalroLin
                 return;
             }
             Shader standard = Shader.Find("Standard");
-            foreach (GameObject pack in new[] { perchPrefab, flyPrefab })
-                foreach (Renderer r in pack.GetComponentsInChildren<Renderer>(true))
+            foreach (GameObject prefab in new[] { perchPrefab, flyPrefab })
+                foreach (Renderer r in prefab.GetComponentsInChildren<Renderer>(true))
                     foreach (Material m in r.sharedMaterials)
                         if (m != null && standard != null && m.shader != null && m.shader.name == "Standard")
                             m.shader = standard;
@@ -509,11 +509,11 @@ namespace GalroLin
             // Down when you are holding fish or meat, or when she is hungry; back up once neither holds.
             // A held bite is an invitation that lasts a minute or two, so walking about does not keep her
             // down (or bring her back up) over every step.
-            bool food = HoldingFishOrMeat() || (Feeding && Food < 35f);
+            bool calledDown = HoldingFishOrMeat() || (Feeding && Food < 35f);
             bool down = Bird.PerchNow != null && Bird.PerchNow.WithinReach;
-            if (food) nearUntil = Time.time + 90f;
-            if (food && !down && Time.time >= moveAt) ComeDown();
-            else if (!food && down && Time.time >= nearUntil && Time.time >= moveAt) GoUp();
+            if (calledDown) nearUntil = Time.time + 90f;
+            if (calledDown && !down && Time.time >= moveAt) ComeDown();
+            else if (!calledDown && down && Time.time >= nearUntil && Time.time >= moveAt) GoUp();
         }
 
         private float NextIn(float minutes)
@@ -554,14 +554,14 @@ namespace GalroLin
         // Testing readout: every ship in the world, what the bird would find on each, in the log. Changes nothing in play.
         private IEnumerator ReadEveryShip()
         {
-            BoatRefs[] everyone = FindObjectsOfType<BoatRefs>();
-            GalroLinPlugin.Log.LogInfo("GalroLin perch readout: " + everyone.Length + " ship(s) in the world, reading each in turn.");
-            foreach (BoatRefs boat in everyone)
+            BoatRefs[] ships = FindObjectsOfType<BoatRefs>();
+            GalroLinPlugin.Log.LogInfo("GalroLin perch readout: " + ships.Length + " ship(s) in the world, reading each in turn.");
+            foreach (BoatRefs boat in ships)
             {
                 if (boat == null || boat.walkCol == null) continue;
                 string name = boat.name.Replace("(Clone)", "").Trim();
-                BirdPerches look = new BirdPerches(boat, OnYards.Value);
-                IEnumerator e = look.Find();
+                BirdPerches scan = new BirdPerches(boat, OnYards.Value);
+                IEnumerator e = scan.Find();
                 bool errored = false;
                 while (true)
                 {
@@ -574,7 +574,7 @@ namespace GalroLin
                 if (!errored)
                 {
                     string report;
-                    try { report = look.All.Count > 0 ? look.Report() : look.Stats; }
+                    try { report = scan.All.Count > 0 ? scan.Report() : scan.Stats; }
                     catch (Exception ex) { report = ex.Message; }
                     GalroLinPlugin.Log.LogInfo("GalroLin perch readout, " + name + ": " + report + ".");
                     yield return null;
@@ -656,9 +656,9 @@ namespace GalroLin
             if (spoil != null && spoil.spoiled > 0.9f) { GalroLinPlugin.Note("Even she will not touch that."); return false; }
             if (stage == Stage.Yours && Feeding && Food >= 97f) { GalroLinPlugin.Note("She is full, and turns away."); return false; }
 
-            GalroLinPlugin m = GalroLinPlugin.Instance;
-            float feedStrength = m != null ? Mathf.Max(0f, m.FeedStrength.Value) : 1f;
-            float meatFactor = m != null ? Mathf.Max(1f, m.MeatFactor.Value) : 3f;
+            GalroLinPlugin plugin = GalroLinPlugin.Instance;
+            float feedStrength = plugin != null ? Mathf.Max(0f, plugin.FeedStrength.Value) : 1f;
+            float meatFactor = plugin != null ? Mathf.Max(1f, plugin.MeatFactor.Value) : 3f;
             float points = Mathf.Max(3f, Mathf.Max(food.GetActualAndPotentialEnergy().x, food.GetEnergyPerBite() * 0.25f) * feedStrength * meatFactor);
             if (stage == Stage.Visiting)
             {
@@ -806,9 +806,9 @@ namespace GalroLin
             { board.SetActive(false); return; }
             Vector3 toCam = cam.transform.position - body.position;
             toCam.y = 0f;
-            Vector3 out_ = toCam.sqrMagnitude > 0.0001f ? toCam.normalized : body.forward;
-            Vector3 right = Vector3.Cross(Vector3.up, out_);
-            board.transform.position = body.position + Vector3.up * 0.6f + out_ * 0.12f + right * 0.30f;
+            Vector3 outward = toCam.sqrMagnitude > 0.0001f ? toCam.normalized : body.forward;
+            Vector3 right = Vector3.Cross(Vector3.up, outward);
+            board.transform.position = body.position + Vector3.up * 0.6f + outward * 0.12f + right * 0.30f;
             Vector3 face = board.transform.position - cam.transform.position;
             if (face.sqrMagnitude > 0.0001f)
                 board.transform.rotation = Quaternion.LookRotation(face, Vector3.up);

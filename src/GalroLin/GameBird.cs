@@ -19,10 +19,10 @@ internal class GameBird : BirdWorld
     private AudioSource _voice;
     private AudioSource _wings;
     private Vector3 _bearing = Vector3.forward;
-    private float _land = float.MaxValue;
+    private float _landDist = float.MaxValue;
     private int _lastBeat = 0;
     private GameObject _fish;
-    private float _at;
+    private float _readIn;
     private bool _hidden;
     private Vector3 _bow;
     private readonly SampleHeightHelper _sea = new SampleHeightHelper();
@@ -63,9 +63,9 @@ internal class GameBird : BirdWorld
 
     internal void Tick(float dt)
     {
-        _at -= dt;
-        if (_at > 0) return;
-        _at = 1f;
+        _readIn -= dt;
+        if (_readIn > 0) return;
+        _readIn = 1f;
         Read();
 
         // how far her voice reaches is the player's to turn at any time.
@@ -98,7 +98,7 @@ internal class GameBird : BirdWorld
 
         // how far the nearest patch of land is, so the booby notices it and
         // wants to land.
-        _land = float.MaxValue;
+        _landDist = float.MaxValue;
         IslandDistanceTracker tracker = IslandDistanceTracker.instance;
         if (tracker != null && tracker.islands != null)
         {
@@ -108,9 +108,9 @@ internal class GameBird : BirdWorld
                 Vector3 where = isle.GetPosition();
                 where.y = at.y;
                 float d = Vector3.Distance(where, at);
-                if (d < _land)
+                if (d < _landDist)
                 {
-                    _land = d;
+                    _landDist = d;
                     _bearing = (where - at).normalized;
                 }
             }
@@ -124,9 +124,9 @@ internal class GameBird : BirdWorld
                        (WeatherName == "rain" && WeatherLerp >= K.RainAt.Value) ||
                        (WeatherName == "storm" && !Severe);
         _hidden = K.ForceFog || (weather && !Severe &&
-                                    ground.magnitude * 1.944f >= 1f &&
+                                    Knots >= 1f &&
                                     Vector3.Angle(ground, _bearing) <= 110f) &&
-                     _land <= K.LandWithin.Value * 150f && _land > 400f;
+                     _landDist <= K.LandWithin.Value * BirdKeeper.SeaMile && _landDist > 400f;
 
         Vector3 bow = _model.TransformDirection(_scan.BowLocal);
         bow.y = 0f;
@@ -168,11 +168,11 @@ internal class GameBird : BirdWorld
         {
             Vector3 velocity = BoatVelocity;
             velocity.y = 0f;
-            return velocity.magnitude * 1.944f;
+            return velocity.magnitude * BirdKeeper.MsToKnots;
         }
     }
 
-    internal float LandMeters { get { return _land; } }
+    internal float LandMeters { get { return _landDist; } }
 
     /// Smooth water and fair weather, so she flies again.
     internal bool Calm
@@ -225,7 +225,7 @@ internal class GameBird : BirdWorld
     internal override float LookDownWithin => K.LookDownWithin.Value;
 
     internal override bool LandNear =>
-        K.Tamed && (K.ForceLand || _land <= K.LandWithin.Value * 150f);
+        K.Tamed && (K.ForceLand || _landDist <= K.LandWithin.Value * BirdKeeper.SeaMile);
 
     // once tamed, land hidden by the weather
     internal override bool HiddenLand => K.Tamed && _hidden;
@@ -252,9 +252,9 @@ internal class GameBird : BirdWorld
         {
             if (K.ForceStorm) return true;
 
-            GalroLinPlugin o = GalroLinPlugin.Instance;
-            return o != null && o.ReactToWeather.Value && WeatherName == "storm" &&
-                   WeatherLerp >= o.StormStrength.Value;
+            GalroLinPlugin plugin = GalroLinPlugin.Instance;
+            return plugin != null && plugin.ReactToWeather.Value && WeatherName == "storm" &&
+                   WeatherLerp >= plugin.StormStrength.Value;
         }
     }
 
@@ -360,10 +360,10 @@ internal class GameBird : BirdWorld
         shape.radius = 0.2f;
 
         // visible particles: a plain sprite material.
-        Shader visible = Shader.Find("Sprites/Default");
-        if (visible != null)
+        Shader shader = Shader.Find("Sprites/Default");
+        if (shader != null)
         {
-            Material mat = new Material(visible);
+            Material mat = new Material(shader);
             spray.GetComponent<ParticleSystemRenderer>().sharedMaterial = mat;
             UnityEngine.Object.Destroy(mat, 3f);
         }
@@ -388,12 +388,12 @@ internal class GameBird : BirdWorld
         }
         if (_fish == null) return null;
 
-        MeshFilter mesh = _fish.GetComponent<MeshFilter>();
+        MeshFilter filter = _fish.GetComponent<MeshFilter>();
         MeshRenderer renderer = _fish.GetComponent<MeshRenderer>();
-        if (mesh == null || renderer == null) return null;
+        if (filter == null || renderer == null) return null;
 
         GameObject held = new GameObject("the fish in her bill");
-        held.AddComponent<MeshFilter>().sharedMesh = mesh.sharedMesh;
+        held.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
         held.AddComponent<MeshRenderer>().sharedMaterials = renderer.sharedMaterials;
         held.transform.localScale = _fish.transform.lossyScale;
         return held;
