@@ -224,7 +224,7 @@ namespace GalroLin {
         float _relocAt;           // when she may next think of another rail
         float _clearFor,_ang,_swept,_timeout,_takeF,_landF;
         bool _leave,_fish,_snack,_carryFish,_turning,_eatNext,_crying,_cryIn,_underNow;
-        int _quiet;               // land near: pacing and calling take turns
+        int _landNearTurn;        // land near: pacing and calling take turns
         BirdPerch _landOn;
         float _sideSign=1f;       // which side of the ship she dives on
         Then _then;               // what she does once off the perch
@@ -301,8 +301,8 @@ namespace GalroLin {
 
         void LandNearTick(){
             if(_now<_holdUntil) return;
-            _quiet++;
-            if(_quiet%2==1){ SetState(Pace);
+            _landNearTurn++;
+            if(_landNearTurn%2==1){ SetState(Pace);
                 _holdUntil=_now+UnityEngine.Random.Range(7f,14f); return; }
             if(UnityEngine.Random.value<0.6f) StartOnce(Call,"Call","bird_call",CallStart);
             else StartOnce(Brown,"Brown","bird_brown",BrownStart);
@@ -401,14 +401,14 @@ namespace GalroLin {
 
         // Bank into the turn, pitch to the climb, and let the controller
         // play the wingbeats unless the speed says she should be gliding.
-        void Attitude(Vector3 world,float dt){
-            float h=new Vector2(world.x,world.z).magnitude;
-            float ty=h>1f ? Mathf.Atan2(world.x,world.z)*Mathf.Rad2Deg : _yaw;
+        void Attitude(Vector3 vel,float dt){
+            float h=new Vector2(vel.x,vel.z).magnitude;
+            float ty=h>1f ? Mathf.Atan2(vel.x,vel.z)*Mathf.Rad2Deg : _yaw;
             float dy=Mathf.Clamp(Mathf.DeltaAngle(_yaw,ty),-110f*dt,110f*dt);
             _yaw+=dy;
             _bank=Mathf.Lerp(_bank,Mathf.Clamp(dy/dt*0.4f,-38f,38f),dt*3f);
             _pitch=Mathf.Lerp(_pitch,
-                   Mathf.Clamp(Mathf.Atan2(world.y,Mathf.Max(h,2f))*Mathf.Rad2Deg,
+                   Mathf.Clamp(Mathf.Atan2(vel.y,Mathf.Max(h,2f))*Mathf.Rad2Deg,
                                -25f,28f),dt*3f);
             ApplyTurn();
         }
@@ -417,9 +417,9 @@ namespace GalroLin {
             Root.rotation=Quaternion.Euler(0f,_yaw,0f)
                          *Quaternion.Euler(-_pitch,0f,-_bank);
         }
-        void Wings(Vector3 world){
+        void Wings(Vector3 vel){
             if(_now<_wingAt) return;
-            bool flap=world.y>0.6f || world.magnitude<7f || UnityEngine.Random.value<0.3f;
+            bool flap=vel.y>0.6f || vel.magnitude<7f || UnityEngine.Random.value<0.3f;
             SetState(flap?Flap:Glide);
             _wingAt=_now+UnityEngine.Random.Range(1.5f,3.5f);
         }
@@ -428,12 +428,12 @@ namespace GalroLin {
         // that puts the flight clip's landing chest over the perched settle
         // chest, drawn back and up along the perch's heading.
         Vector3 LandPos(float tau){
-            var P=_landOn; Quaternion r=P.Turn;
+            var perch=_landOn; Quaternion r=perch.Turn;
             Vector3 fwd=Flat(r*Vector3.forward);
-            Vector3 p=P.World + r*(_pSettle*_size) - r*(_fLand*_size);
+            Vector3 p=perch.World + r*(_pSettle*_size) - r*(_fLand*_size);
             // A steep perch is come at from higher and closer in.
-            float hEnd = P.Steep ? 3.2f : 7f;
-            float vEnd = P.Steep ? 2.2f : 0.6f;
+            float hEnd = perch.Steep ? 3.2f : 7f;
+            float vEnd = perch.Steep ? 2.2f : 0.6f;
             return p + Vector3.up*(vEnd*tau*tau/3.2f) - fwd*(hEnd*tau*tau/3.2f);
         }
         static Vector3 Flat(Vector3 v){ v.y=0f;
@@ -445,7 +445,7 @@ namespace GalroLin {
             if(_landOn==null){ BeginCircle(); return; }
 
             Vector3 fwd=Flat(_landOn.Turn*Vector3.forward);
-            Vector3 land=LandPos(1.6f);
+            Vector3 land=LandPos(LandT);
             if(_landStage==0){
                 // First a staging point behind and above the start of the
                 // descent; steep perches are reached from above.
@@ -458,7 +458,7 @@ namespace GalroLin {
             }
             Steer(land,(_landOn.Steep?4f:7f)+1f,dt);
             if(Vector3.Distance(Root.position,land)<1.3f){
-                _landLeft=1.6f; _landOff=Root.position-land;
+                _landLeft=LandT; _landOff=Root.position-land;
                 _state=NoState; _f.anim.SetInteger("State",NoState);
                 _f.anim.CrossFade("Land",0.1f,0,0f);
                 _mode=Mode.Landing;
@@ -471,7 +471,7 @@ namespace GalroLin {
             if(_landOn==null || !_landOn.Ok){ BeginCircle(); return; }
             // The miss she began the descent with fades out as she comes in.
             _landLeft=Mathf.Max(0f,_landLeft-dt);
-            float tau=_landLeft,u=tau/1.6f;
+            float tau=_landLeft,u=tau/LandT;
             Root.position=LandPos(tau) + _landOff*(u*u);
             var faceLand=Quaternion.Euler(0f,_yaw,0f)
                         *Quaternion.Euler(-_pitch,0f,-_bank);
@@ -509,8 +509,8 @@ namespace GalroLin {
         bool PlayerUnder(){
             if(!W.PlayerAboard) return false;
             Vector3 off=Root.position-W.PlayerFeet;
-            float straight=off.y; off.y=0f;
-            return off.magnitude<=W.LookDownWithin && straight>=1.2f;
+            float above=off.y; off.y=0f;
+            return off.magnitude<=W.LookDownWithin && above>=1.2f;
         }
 
         void HoveringTick(float dt){
@@ -533,7 +533,7 @@ namespace GalroLin {
                 if(!_cryIn){
                     // The sound goes with the clip once she has entered it.
                     if(Entered(ci)){ _cryIn=true;
-                        Sound("bird_alarm",0.25f);
+                        Sound("bird_alarm",CryStart);
                         SetState(_underNow?HoverDown:Hover); }
                     else if(_now>_timeout) _crying=false;
                 } else if(In(ei) || _now>_timeout){ _crying=false;
@@ -701,8 +701,8 @@ namespace GalroLin {
             // Handed back to the ship: she drifts off with it.
             _vel+=W.BoatVelocity; _t=0f;
             // With land near she heads away from it.
-            Vector3 out_ = W.LandNear ? -W.LandBearing : Flat(_vel);
-            _awayDir=Vector3.Slerp(Flat(_vel),out_,0.6f);
+            Vector3 outward = W.LandNear ? -W.LandBearing : Flat(_vel);
+            _awayDir=Vector3.Slerp(Flat(_vel),outward,0.6f);
             _mode=Mode.Away;
         }
         void AwayTick(float dt){

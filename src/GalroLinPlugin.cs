@@ -543,7 +543,7 @@ namespace GalroLin
                     _climateLooked = true;
                     try
                     {
-                        BepInEx.PluginInfo climate;
+                        PluginInfo climate;
                         if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(ClimateGuid, out climate) && climate.Instance != null)
                         {
                             climate.Instance.Config.TryGetEntry("Settings", "Days In A Year", out _climateYear);
@@ -1360,11 +1360,11 @@ namespace GalroLin
                 string homes = HomeRefs.SaveString();
                 if (homes.Length > 0)
                 {
-                    GameState.modData["GalroLin.homes"] = homes;
+                    GameState.modData[HomeRefs.SaveKey] = homes;
                 }
                 else
                 {
-                    GameState.modData.Remove("GalroLin.homes");
+                    GameState.modData.Remove(HomeRefs.SaveKey);
                 }
             }
             catch (Exception ex)
@@ -1399,7 +1399,7 @@ namespace GalroLin
                 return;
             }
             string homes;
-            if (GameState.modData.TryGetValue("GalroLin.homes", out homes))
+            if (GameState.modData.TryGetValue(HomeRefs.SaveKey, out homes))
             {
                 HomeRefs.Load(homes);
             }
@@ -1432,7 +1432,7 @@ namespace GalroLin
         private void BreederTick()
         {
             GameObject scenery = null;
-            Scene island = SceneManager.GetSceneByBuildIndex(36);
+            Scene island = SceneManager.GetSceneByBuildIndex(Breeder.IslandScene);
             if (island.isLoaded)
             {
                 foreach (GameObject root in island.GetRootGameObjects())

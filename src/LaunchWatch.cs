@@ -18,8 +18,8 @@ namespace GalroLin
     {
         private struct Sample { public float T, Y, Sea, Up, Tilt; public bool Shift, Kin; }
         private const int Keep = 400;
-        private readonly Sample[] _s = new Sample[Keep];
-        private int _at, _n;
+        private readonly Sample[] _samples = new Sample[Keep];
+        private int _next, _n;
         private float _shiftAt = -100f, _shiftEnd = -100f;
         private BoatRefs _boat;
         private Rigidbody _rb;
@@ -57,8 +57,8 @@ namespace GalroLin
             bool shift = GameState.waitingForShift;
             bool kin = _rb != null && _rb.isKinematic;
             Sample now = new Sample { T = Time.time, Y = pos.y, Sea = water, Up = up, Tilt = Vector3.Angle(_t.up, Vector3.up), Shift = shift, Kin = kin };
-            bool had = _n > 0; Sample last = had ? _s[(_at + Keep - 1) % Keep] : now;
-            _s[_at] = now; _at = (_at + 1) % Keep; if (_n < Keep) _n++;
+            bool had = _n > 0; Sample last = had ? _samples[(_next + Keep - 1) % Keep] : now;
+            _samples[_next] = now; _next = (_next + 1) % Keep; if (_n < Keep) _n++;
             if (shift && !_wasShift) _shiftAt = Time.time;
             if (!shift && _wasShift) { _shiftEnd = Time.time; ShiftLine(); }
             _wasShift = shift;
@@ -80,7 +80,7 @@ namespace GalroLin
             float jump = 0f; Sample? prev = null;
             for (int i = 0; i < _n; i++)
             {
-                Sample s = _s[(_at + Keep - _n + i) % Keep];
+                Sample s = _samples[(_next + Keep - _n + i) % Keep];
                 if (s.T < _shiftAt) continue;
                 lo = Mathf.Min(lo, s.Y); hi = Mathf.Max(hi, s.Y); slo = Mathf.Min(slo, s.Sea); shi = Mathf.Max(shi, s.Sea);
                 fast = Mathf.Max(fast, s.Up);
@@ -97,8 +97,8 @@ namespace GalroLin
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("GalroLin recorder: LAUNCH of the ").Append(_boat != null ? _boat.name : "?").Append(": ").Append(_why);
-            float si = Time.time - After - _shiftEnd;   // from the end of the last world shift to the event
-            sb.Append(GameState.waitingForShift || (si >= -2.5f && si < 5f) ? " (" + si.ToString("F1") + " s after a world shift)" : " (no world shift near)");
+            float sinceShift = Time.time - After - _shiftEnd;   // from the end of the last world shift to the event
+            sb.Append(GameState.waitingForShift || (sinceShift >= -2.5f && sinceShift < 5f) ? " (" + sinceShift.ToString("F1") + " s after a world shift)" : " (no world shift near)");
             sb.Append(", ").Append(Sun.sun != null ? ("hour " + Sun.sun.localTime.ToString("F1")) : "").Append(", the weather ");
             try { if (WeatherStorms.instance != null) sb.Append(WeatherStorms.instance.outCurrentWeather).Append(' ').Append(WeatherStorms.instance.outCurrentLerp.ToString("F2")); }
             catch (Exception) { }
@@ -106,7 +106,7 @@ namespace GalroLin
             int step = Mathf.Max(1, Mathf.RoundToInt(0.2f / Mathf.Max(0.005f, Time.fixedDeltaTime)));   // a line every 0.2 s
             for (int i = 0; i < _n; i += step)
             {
-                Sample s = _s[(_at + Keep - _n + i) % Keep];
+                Sample s = _samples[(_next + Keep - _n + i) % Keep];
                 if (Time.time - s.T > Before + After) continue;
                 sb.Append("\n   ").Append((s.T - Time.time + After).ToString("F1"))   // 0 is the event, negative before it
                     .Append("  ").Append(s.Y.ToString("F2")).Append("  ").Append(s.Sea.ToString("F2")).Append("  ").Append((s.Y - s.Sea).ToString("F2"))

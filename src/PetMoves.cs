@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -27,7 +28,7 @@ namespace GalroLin
                 int depth = 0; for (Transform t = b; t != null; t = t.parent) depth++;
                 tails.Add(new KeyValuePair<int, Transform>(depth, b));
             }
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderBy(tails, e => e.Key), e => e.Value));
+            return tails.OrderBy(e => e.Key).Select(e => e.Value).ToArray();
         }
 
         internal static void Wag(Transform[] tail, Vector3 up, float time, float amount)

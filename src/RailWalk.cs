@@ -15,7 +15,7 @@ namespace GalroLin
         internal static List<KeyValuePair<float, float>> Along(Func<float, float> top, float length)
         {
             var steps = new List<KeyValuePair<float, float>>();
-            bool have = false, wide = false; float at = 0f, was = 0f, exposed = 0f, stepped = float.MinValue;
+            bool have = false, wide = false; float at = 0f, was = 0f, floorLevel = 0f, stepped = float.MinValue;
             for (float r = 0f; r <= length; r += Step)
             {
                 float h = top(r);
@@ -26,19 +26,19 @@ namespace GalroLin
                 {
                     was = h;
                     if (r - at >= MinFloor && was >= stepped)   // long enough and not below the last step: a wide floor
-                    { exposed = was; wide = true; }
+                    { floorLevel = was; wide = true; }
                     continue;
                 }
                 if (wide)               // a rise off a wide floor
                 {
-                    float rise = h - exposed;
+                    float rise = h - floorLevel;
                     if (rise >= MinRise && rise <= MaxRise)
                     {
-                        float was_at, was_h, end;
-                        if (OverTheTop(top, r, h, exposed, length, out was_at, out was_h, out end))
+                        float stepAt, stepLevel, end;
+                        if (OverTheTop(top, r, h, floorLevel, length, out stepAt, out stepLevel, out end))
                         {
-                            steps.Add(new KeyValuePair<float, float>(was_at, was_h));
-                            stepped = exposed - PastTheEdge;
+                            steps.Add(new KeyValuePair<float, float>(stepAt, stepLevel));
+                            stepped = floorLevel - PastTheEdge;
                             wide = false;                           // one step per wide floor
                             r = end - Step; have = false; continue; // begin measuring where the raised bit ends
                         }
@@ -52,7 +52,7 @@ namespace GalroLin
 
         /// <summary>At a rise off a wide floor: is it a short raised bit that comes down again? Then where its top lies, its level,
         /// and where it ends (all centreline distances).</summary>
-        static bool OverTheTop(Func<float, float> top, float start, float first, float wide, float length,
+        static bool OverTheTop(Func<float, float> top, float start, float first, float floor, float length,
                                out float at, out float peak, out float end)
         {
             at = start; peak = first; end = start;
@@ -60,10 +60,10 @@ namespace GalroLin
             for (float q = start + Step; q <= start + MostWide + Step && q <= length + Step; q += Step)
             {
                 float h = top(q);
-                if (float.IsNaN(h) || h < wide - MostBelow)     // past the raised bit: back down, or nothing there
+                if (float.IsNaN(h) || h < floor - MostBelow)    // past the raised bit: back down, or nothing there
                 { end = q; at = (under + atpeak) * 0.5f; return true; }
-                if (h - wide > MaxRise) return false;           // climbs too far to be a step
-                if (h - wide < MinRise * 0.5f)                  // near the wide floor's level again
+                if (h - floor > MaxRise) return false;          // climbs too far to be a step
+                if (h - floor < MinRise * 0.5f)                 // near the wide floor's level again
                 { if (++low >= 2) return false; }               // twice running: not a step
                 else { low = 0; if (h > peak + SamePeak) { peak = h; under = q; atpeak = q; } else if (h >= peak - SamePeak) atpeak = q; }
             }

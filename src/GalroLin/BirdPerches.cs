@@ -13,7 +13,7 @@ namespace GalroLin
     internal class BirdPerches
     {
         private const float Cut = 1f;             // between the cuts across the beam
-        private const float Across = 0.75f;       // between deck spots along a cut
+        private const float SpotSpacing = 0.75f;  // between deck spots along a cut
         private const float Flat = 0.3f;          // a deck spot is level this far round it
         private const float Inboard = 0.6f;       // and this far in from the side
         private const float Reach = 3f, TooClose = 0.7f, Above = 2.2f, Below = 0.5f;   // within your reach of your feet
@@ -40,7 +40,7 @@ namespace GalroLin
         private readonly List<Vector3> _found = new List<Vector3>(4);
         private readonly List<string> _notRails = new List<string>();
         private Vector3 _across;                  // to starboard
-        private float _lo, _hi, _middle, _centre, _reach;   // heights read; the middle along and across; how far out a cut reads
+        private float _lo, _hi, _middle, _centre, _cutReach;   // heights read; the middle along and across; how far out a cut reads
 
         private static readonly RaycastHit[] _hits = new RaycastHit[64];
 
@@ -85,7 +85,7 @@ namespace GalroLin
             }
             _lo -= 0.5f;
             _hi += 0.5f;
-            _reach = (starboard - port) * 0.5f + 0.3f;
+            _cutReach = (starboard - port) * 0.5f + 0.3f;
             _middle = (aft + fore) * 0.5f;
             _centre = (port + starboard) * 0.5f;
             yield return null;
@@ -116,7 +116,7 @@ namespace GalroLin
                         float h = Band(a, _centre + sign * r, 0f, sign);
                         if (!float.IsNaN(h)) edge = Mathf.Max(edge, r + RailWalk.Step * 0.25f);
                         return h;
-                    }, _reach);
+                    }, _cutReach);
                     narrow = Mathf.Min(narrow, edge);
                     HalfBeam = Mathf.Max(HalfBeam, edge);
                     KeyValuePair<float, float> rail = steps.Count > 0 ? steps[steps.Count - 1] : new KeyValuePair<float, float>(0f, 0f);
@@ -128,7 +128,7 @@ namespace GalroLin
                 }
                 for (int k = -2; k <= 2; k++)
                 {
-                    float b = k * Across;
+                    float b = k * SpotSpacing;
                     if (Mathf.Abs(b) > narrow - Inboard) continue;
                     float h = Top(a, _centre + b, true);
                     if (float.IsNaN(h) || !Level(a, _centre + b, h)) continue;
@@ -183,8 +183,8 @@ namespace GalroLin
         // when she may use them, the yards that cross it.
         private void Rigging(Mast mast)
         {
-            Vector3 axis = _model.InverseTransformPoint(mast.transform.position);
-            float along = Vector3.Dot(axis, BowLocal), across = Vector3.Dot(axis, _across);
+            Vector3 foot = _model.InverseTransformPoint(mast.transform.position);
+            float along = Vector3.Dot(foot, BowLocal), across = Vector3.Dot(foot, _across);
             Vector3 up = _walk.TransformDirection(UpLocal);
             int n = Physics.RaycastNonAlloc(_walk.TransformPoint(At(along, across, _hi)), -up, _hits, _hi - _lo, -1, QueryTriggerInteraction.Ignore);
             int top = -1;
@@ -215,7 +215,7 @@ namespace GalroLin
                 if (l != v && lengths[l] >= MinSpar && lengths[l] >= Slender * Mathf.Max(lengths[(l + 1) % 3], lengths[(l + 2) % 3]))
                 {
                     // a yard: she sits on its ends and swings with it
-                    Vector3 off = _walk.InverseTransformPoint(middle) - axis;
+                    Vector3 off = _walk.InverseTransformPoint(middle) - foot;
                     if (!_onYards || (off - UpLocal * Vector3.Dot(off, UpLocal)).magnitude > OnTheMast) continue;
                     Vector3 fwd = bow - axes[l] * Vector3.Dot(bow, axes[l]);
                     fwd = fwd.sqrMagnitude > 0.01f ? fwd.normalized : Vector3.Cross(axes[l], up);
@@ -224,7 +224,7 @@ namespace GalroLin
                     {
                         Vector3 end = _walk.InverseTransformPoint(OnTop(c, middle + axes[l] * (e * (lengths[l] * 0.5f - OffTheEnd)), up));
                         Add(PerchKind.Yard, yard, end, _walk.InverseTransformDirection(fwd),
-                            "the " + (Vector3.Dot(end - axis, _across) > 0f ? "starboard" : "port") + " end of the " + c.name);
+                            "the " + (Vector3.Dot(end - foot, _across) > 0f ? "starboard" : "port") + " end of the " + c.name);
                     }
                 }
                 else if (lengths[v] <= ThinPlatform && lengths[(v + 1) % 3] >= MinPlatform && lengths[(v + 2) % 3] >= MinPlatform)
@@ -352,7 +352,7 @@ namespace GalroLin
             StringBuilder sb = new StringBuilder();
             float floor = float.NaN;
             bool raised = false;
-            for (float r = 0f; r <= _reach; r += 0.25f)
+            for (float r = 0f; r <= _cutReach; r += 0.25f)
             {
                 float h = Top(along, _centre + sign * r);
                 if (float.IsNaN(floor)) floor = h;
