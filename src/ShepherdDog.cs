@@ -70,7 +70,7 @@ namespace GalroLin
         private int _iHackles = -1;
         private bool _placed = true;
 
-        private static readonly string[] Holds = { "Idle", "Walk", "Guard", "AlertRelaxed", "Sleep", "Protect", "Sentry", "Trot", "BraceWalk", "Defend" };
+        private static readonly string[] StateNames = { "Idle", "Walk", "Guard", "AlertRelaxed", "Sleep", "Protect", "Sentry", "Trot", "BraceWalk", "Defend" };
 
         private float _stayTime = 0f;
         private const float PetReach = 2.5f;
@@ -160,7 +160,7 @@ namespace GalroLin
             if (dog._anim != null)
             {
                 dog._anim.SetInteger("State", state);
-                dog._anim.Play(Holds[state], 0, UnityEngine.Random.value);
+                dog._anim.Play(StateNames[state], 0, UnityEngine.Random.value);
                 dog._state = state;
             }
             dog.MakeClickBox();
@@ -970,10 +970,10 @@ namespace GalroLin
             if (!shown) model.SetActive(false);
             UnityEngine.Object.Destroy(_model);
             TakeModel(model, prefab);
-            if (shown && _anim != null && _state >= 0 && _state < Holds.Length)
+            if (shown && _anim != null && _state >= 0 && _state < StateNames.Length)
             {
                 _anim.SetInteger("State", _state);
-                _anim.Play(Holds[_state], 0, UnityEngine.Random.value);
+                _anim.Play(StateNames[_state], 0, UnityEngine.Random.value);
             }
         }
 
